@@ -1,6 +1,5 @@
 using POS.Application.Interfaces.Repositories;
 using POS.Application.Interfaces.Services;
-using POS.Shared.Contracts;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 using POS.Shared.Enums;

@@ -2,11 +2,9 @@ using System.Data;
 using System.Security.Cryptography;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
-using POS.Application.Common;
 using POS.Application.Interfaces.Repositories;
 using POS.Shared.Dtos;
 using POS.Shared.Enums;
-using POS.Shared.WhatsApp;
 
 namespace POS.Infrastructure.Repositories;
 

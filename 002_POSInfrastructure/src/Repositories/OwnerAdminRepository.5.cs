@@ -12,25 +12,6 @@ namespace POS.Infrastructure.Repositories;
 
 public partial class OwnerAdminRepository : IOwnerAdminRepository
 {
-    // -- Gets the client tenants.
-    public async Task<List<ClientTenantDto>> GetClientsAsync(CancellationToken cancellationToken = default)
-    {
-        // A client shows as active only when both the flag is set and Status equals 1.
-        return await ClientTenants()
-            .AsNoTracking()
-            .Select(client => new ClientTenantDto
-            {
-                Id = client.TenantClientId,
-                Client = client.Client,
-                Vertical = client.Vertical,
-                Username = client.Username,
-                ConnectionString = client.ConnectionString,
-                IsActive = client.IsActive && client.Status == 1
-            })
-            .OrderBy(client => client.Client)
-            .ToListAsync(cancellationToken);
-    }
-
     // -- Reads global credit policy settings.
     public async Task<CreditPolicySettingsDto> GetCreditPolicySettingsAsync(CancellationToken cancellationToken = default)
     {
@@ -66,41 +47,5 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
             var item = invoices.FirstOrDefault(row => row.Date == day);
             return new OwnerDashboardTrendDto { Label = day.ToString("ddd"), Revenue = item?.Revenue ?? 0, Usage = item?.Bills ?? 0 };
         }).ToList();
-    }
-
-    // -- Gets the outlets for the connections page.
-    public async Task<List<OutletDto>> GetOutletsAsync(CancellationToken cancellationToken = default)
-    {
-        var outlets = new List<OutletDto>();
-
-        await using (var command = Database.GetDbConnection().CreateCommand())
-        {
-            // Rows come back ordered by hq_id, then business_outlet_id, even though that column is
-            // not returned.
-            command.CommandText = """
-                SELECT tenant_outlet_id, hq_id, business_outlet_name, connection_string, is_active
-                FROM core.tenant_outlet
-                ORDER BY hq_id, business_outlet_id
-                """;
-            // The connection is opened here on the context's shared connection and is not closed
-            // in this method.
-            await command.Connection!.OpenAsync(cancellationToken);
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                // Columns are read by position, so the ordinals must follow the SELECT list;
-                // connection_string and is_active are read without a null check.
-                outlets.Add(new OutletDto
-                {
-                    Id = reader.GetInt32(0),
-                    HqId = reader.IsDBNull(1) ? null : reader.GetInt32(1),
-                    Name = reader.IsDBNull(2) ? string.Empty : reader.GetString(2),
-                    ConnectionString = reader.GetString(3),
-                    IsActive = reader.GetBoolean(4)
-                });
-            }
-        }
-
-        return outlets;
     }
 }

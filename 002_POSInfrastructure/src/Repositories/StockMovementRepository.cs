@@ -45,7 +45,7 @@ public class StockMovementRepository : IStockMovementRepository
     public Task<List<StockMovement>> GetAgeingActivityAsync(CancellationToken cancellationToken = default)
     {
         return ScopedMovements()
-            .Where(x => x.MovementType == Shared.Enums.StockMovementType.Out || x.ReferenceType == Shared.Enums.StockReferenceType.POS)
+            .Where(x => x.MovementType == Shared.Enums.StockMovementType.SaleOut || x.ReferenceType == Shared.Enums.ReferenceType.CustomerInvoice)
             .OrderByDescending(x => x.CreatedAt)
             .ToListAsync(cancellationToken);
     }

@@ -1,0 +1,6 @@
+namespace POS.Shared.Dtos;
+
+public class AdminMenuDto
+{
+    public int Priority { get; set; }
+}

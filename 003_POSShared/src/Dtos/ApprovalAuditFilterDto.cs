@@ -1,0 +1,6 @@
+namespace POS.Shared.Dtos;
+
+public class ApprovalAuditFilterDto
+{
+    public int Take { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace POS.Shared.Dtos;
+
+public class CollectInvoicePaymentDto
+{
+}

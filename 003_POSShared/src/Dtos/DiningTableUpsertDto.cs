@@ -1,0 +1,8 @@
+namespace POS.Shared.Dtos;
+
+public class DiningTableUpsertDto
+{
+    public int OutletId { get; set; }
+    public string Section { get; set; } = string.Empty;
+    public int TableCount { get; set; }
+}

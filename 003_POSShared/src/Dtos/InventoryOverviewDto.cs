@@ -1,0 +1,9 @@
+namespace POS.Shared.Dtos;
+
+public class InventoryOverviewDto
+{
+    public int LowStockCount { get; set; }
+    public List<InventoryProductDto> Products { get; set; } = new();
+    public List<StockMovementDto> RecentMovements { get; set; } = new();
+    public int TotalTrackedProducts { get; set; }
+}

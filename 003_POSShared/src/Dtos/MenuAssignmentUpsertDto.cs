@@ -1,0 +1,6 @@
+namespace POS.Shared.Dtos;
+
+public class MenuAssignmentUpsertDto
+{
+    public int MenuId { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace POS.Shared.Dtos;
+
+public class PrintJobRetentionSettingsDto
+{
+    public int FailedRetentionDays { get; set; }
+    public int MaxRows { get; set; }
+    public int PrintedRetentionHours { get; set; }
+}

@@ -1,0 +1,14 @@
+namespace POS.Shared.Dtos;
+
+public class ProductBulkImportVariantRowDto
+{
+    public string Name { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public bool IsDefault { get; set; }
+    public decimal PurchasePrice { get; set; }
+    public int ReorderLevel { get; set; }
+    public decimal SellingPrice { get; set; }
+    public int StockQuantity { get; set; }
+    public bool TrackStock { get; set; }
+    public string UniversalBarcode { get; set; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+namespace POS.Shared.Dtos;
+
+public class ProductUomDto
+{
+    public int Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public string Name { get; set; } = string.Empty;
+}

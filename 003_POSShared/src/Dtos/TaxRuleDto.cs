@@ -1,0 +1,14 @@
+namespace POS.Shared.Dtos;
+
+public class TaxRuleDto
+{
+    public int Id { get; set; }
+    public decimal CessPercent { get; set; }
+    public decimal GstPercent { get; set; }
+    public string GstType { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public bool IsDefault { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public int ProductCount { get; set; }
+    public DateTime UpdatedAt { get; set; }
+}

@@ -1,0 +1,19 @@
+namespace POS.Shared.Entities;
+
+public class Customer
+{
+    public int Id { get; set; }
+    public string? Address { get; set; }
+    public DateTime? AnniversaryDate { get; set; }
+    public int? ClientTenantId { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime? DateOfBirth { get; set; }
+    public string? Email { get; set; }
+    public string? Gstin { get; set; }
+    public ICollection<Invoice> Invoices { get; set; } = new List<Invoice>();
+    public bool IsActive { get; set; }
+    public string? LegalName { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? PhoneNumber { get; set; }
+    public string? PlaceOfSupply { get; set; }
+}

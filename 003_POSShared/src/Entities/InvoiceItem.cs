@@ -1,0 +1,21 @@
+namespace POS.Shared.Entities;
+
+public class InvoiceItem
+{
+    public int Id { get; set; }
+    public decimal CommissionEligibleAmount { get; set; }
+    public decimal Discount { get; set; }
+    public string GstType { get; set; } = string.Empty;
+    public string HsnCode { get; set; } = string.Empty;
+    public decimal LineTotal { get; set; }
+    public Product? Product { get; set; }
+    public int ProductId { get; set; }
+    public ProductVariant? ProductVariant { get; set; }
+    public int? ProductVariantId { get; set; }
+    public int Quantity { get; set; }
+    public decimal SalesCommissionAmount { get; set; }
+    public decimal SalesCommissionPercent { get; set; }
+    public decimal TaxAmount { get; set; }
+    public decimal TaxRate { get; set; }
+    public decimal UnitPrice { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace POS.Shared.Enums;
+
+public enum DiningTableStatus
+{
+    Free,
+    Occupied,
+    Reserved,
+    AwaitingConfirmation
+}

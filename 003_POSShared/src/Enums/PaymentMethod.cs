@@ -1,0 +1,9 @@
+namespace POS.Shared.Enums;
+
+public enum PaymentMethod
+{
+    Cash,
+    Card,
+    Upi,
+    Credit
+}

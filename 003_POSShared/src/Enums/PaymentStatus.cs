@@ -1,0 +1,6 @@
+namespace POS.Shared.Enums;
+
+public enum PaymentStatus
+{
+    Paid
+}

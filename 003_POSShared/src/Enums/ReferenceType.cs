@@ -1,0 +1,8 @@
+namespace POS.Shared.Enums;
+
+public enum ReferenceType
+{
+    Grn,
+    CustomerInvoice,
+    PurchaseReturn
+}

@@ -1,0 +1,9 @@
+namespace POS.Shared.Enums;
+
+public enum StockMovementType
+{
+    StockIn,
+    SaleOut,
+    Adjustment,
+    PurchaseReturn
+}
