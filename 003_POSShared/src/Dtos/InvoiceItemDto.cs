@@ -17,4 +17,5 @@ public class InvoiceItemDto
     public decimal TaxRate { get; set; }
     public decimal UnitPrice { get; set; }
     public string? VariantName { get; set; }
+    public List<string> SerialNumbers { get; set; } = new();
 }

@@ -40,4 +40,5 @@ public class Invoice
     public Invoice? OriginalInvoice { get; set; }
     public int? ShiftSessionId { get; set; }
     public Guid? SourceOperationId { get; set; }
+    public int? CustomerId { get; set; }
 }

@@ -18,4 +18,5 @@ public class InvoiceItem
     public decimal TaxAmount { get; set; }
     public decimal TaxRate { get; set; }
     public decimal UnitPrice { get; set; }
+    public decimal UnitCost { get; set; }
 }

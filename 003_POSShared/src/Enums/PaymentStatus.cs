@@ -2,5 +2,7 @@ namespace POS.Shared.Enums;
 
 public enum PaymentStatus
 {
-    Paid
+    Paid,
+    PartiallyPaid,
+    Unpaid
 }

@@ -4,5 +4,6 @@ public enum ReferenceType
 {
     Grn,
     CustomerInvoice,
-    PurchaseReturn
+    PurchaseReturn,
+    SalesReturn
 }
