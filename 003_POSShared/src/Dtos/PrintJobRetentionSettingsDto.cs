@@ -4,5 +4,6 @@ public class PrintJobRetentionSettingsDto
 {
     public int FailedRetentionDays { get; set; }
     public int MaxRows { get; set; }
+    public int? OutletId { get; set; }
     public int PrintedRetentionHours { get; set; }
 }
