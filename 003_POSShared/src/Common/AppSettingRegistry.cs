@@ -11,4 +11,7 @@ public static class AppSettingRegistry
     public const string CreditUtilizationThreshold = "Credit.UtilizationThreshold";
     public const string CreditPlanExpiryWarningDays = "Credit.PlanExpiryWarningDays";
     public const string CreditPlanExpiryFreezeDays = "Credit.PlanExpiryFreezeDays";
+    public const string CreditDefaultDueDays = "Credit.DefaultDueDays";
+    public const string CreditMaxCreditInvoicesPerCustomer = "Credit.MaxCreditInvoicesPerCustomer";
+    public const string CreditMaxCreditBalancePerCustomer = "Credit.MaxCreditBalancePerCustomer";
 }

@@ -6,8 +6,12 @@ public class ClientTenantUpsertDto
     public string BusinessProfileCode { get; set; } = string.Empty;
     public string City { get; set; } = string.Empty;
     public string Code { get; set; } = string.Empty;
+    public string ContactEmail { get; set; } = string.Empty;
+    public string ContactName { get; set; } = string.Empty;
+    public string ContactPhone { get; set; } = string.Empty;
     public string Country { get; set; } = string.Empty;
     public string Gstin { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
     public bool IsGstRegistered { get; set; }
     public string LegalName { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;

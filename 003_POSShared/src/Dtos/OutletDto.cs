@@ -4,6 +4,9 @@ public class OutletDto
 {
     public int Id { get; set; }
     public int ActiveMenuCount { get; set; }
+    public bool AllowManagerCloseOtherUsersShift { get; set; }
+    public bool AllowManualShiftOpen { get; set; }
+    public bool AllowOvernightShift { get; set; }
     public string CaptainSyncCode { get; set; } = string.Empty;
     public string City { get; set; } = string.Empty;
     public int? ClientTenantId { get; set; }
@@ -20,6 +23,9 @@ public class OutletDto
     public string MenuPreviewCsv { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string ServiceModesCsv { get; set; } = string.Empty;
+    public string ShiftEndTime { get; set; } = string.Empty;
+    public int ShiftGraceMinutes { get; set; }
+    public string ShiftStartTime { get; set; } = string.Empty;
     public string State { get; set; } = string.Empty;
     public int TableCount { get; set; }
 }
