@@ -17,12 +17,18 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     {
         // Keys are normalized before lookup, so the names below must match the normalized form.
         var values = await NormalizeSettingsKeys(await LoadSettingValuesAsync(cancellationToken));
-        return new CreditPolicySettingsDto
-        {
-            DefaultDueDays = GetInt(values, "default_due_days"),
-            MaxCreditInvoicesPerCustomer = GetInt(values, "max_credit_invoices_per_customer"),
-            MaxCreditBalancePerCustomer = GetDecimal(values, "max_credit_balance_per_customer")
-        };
+        // The CreditPolicy.* switches and limit are read by their full keys.
+        var settings = ReadCreditPolicySettings(values);
+        settings.DefaultDueDays = GetInt(values, "default_due_days");
+        settings.MaxCreditInvoicesPerCustomer = GetInt(values, "max_credit_invoices_per_customer");
+        settings.MaxCreditBalancePerCustomer = GetDecimal(values, "max_credit_balance_per_customer");
+        settings.OutstandingBalanceThreshold = GetDecimal(values, "outstanding_balance_threshold");
+        settings.OverdueInvoiceThreshold = GetInt(values, "overdue_invoice_threshold");
+        settings.PaymentVelocityDaysThreshold = GetInt(values, "payment_velocity_days_threshold");
+        settings.CreditUtilizationThreshold = GetDecimal(values, "utilization_threshold");
+        settings.PlanExpiryWarningDays = GetInt(values, "plan_expiry_warning_days");
+        settings.PlanExpiryFreezeDays = GetInt(values, "plan_expiry_freeze_days");
+        return settings;
     }
 
     // -- Gets primary-database trend data for the owner dashboard.

@@ -26,16 +26,23 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         // Any non-bit or null result counts as the column being absent.
         return result is bool exists && exists;
     }
-    public async Task<CreditPolicySettingsDto> UpdateCreditPolicySettingsAsync(CreditPolicySettingsDto request, CancellationToken cancellationToken)
+    public async Task<CreditPolicySettingsDto> SaveCreditPolicySettingsAsync(CreditPolicySettingsDto request, CancellationToken cancellationToken)
     {
         Dictionary<string, string> values = new(StringComparer.OrdinalIgnoreCase)
         {
             [AppSettingRegistry.CreditOutstandingBalanceThreshold] = request.OutstandingBalanceThreshold.ToString(CultureInfo.InvariantCulture),
             [AppSettingRegistry.CreditOverdueInvoiceThreshold] = request.OverdueInvoiceThreshold.ToString(),
             [AppSettingRegistry.CreditPaymentVelocityDaysThreshold] = request.PaymentVelocityDaysThreshold.ToString(),
-            [AppSettingRegistry.CreditUtilizationThreshold] = request.CreditUtilizationThreshold.ToString(),
+            [AppSettingRegistry.CreditUtilizationThreshold] = request.CreditUtilizationThreshold.ToString(CultureInfo.InvariantCulture),
             [AppSettingRegistry.CreditPlanExpiryWarningDays] = request.PlanExpiryWarningDays.ToString(),
-            [AppSettingRegistry.CreditPlanExpiryFreezeDays] = request.PlanExpiryFreezeDays.ToString()
+            [AppSettingRegistry.CreditPlanExpiryFreezeDays] = request.PlanExpiryFreezeDays.ToString(),
+            [AppSettingRegistry.CreditDefaultDueDays] = request.DefaultDueDays.ToString(),
+            [AppSettingRegistry.CreditMaxCreditInvoicesPerCustomer] = request.MaxCreditInvoicesPerCustomer.ToString(),
+            [AppSettingRegistry.CreditMaxCreditBalancePerCustomer] = request.MaxCreditBalancePerCustomer.ToString(CultureInfo.InvariantCulture),
+            [CreditPolicyRequireCustomerMobileKey] = request.RequireCustomerMobile.ToString(),
+            [CreditPolicyRequireApprovalKey] = request.RequireApproval.ToString(),
+            [CreditPolicyRequireReasonKey] = request.RequireReason.ToString(),
+            [CreditPolicyMaxAmountKey] = request.MaxCreditAmount.ToString(CultureInfo.InvariantCulture)
         };
         // All settings are loaded once and matched in memory without case, so a key stored in
         // different casing is updated rather than duplicated.
@@ -53,7 +60,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         await dbContext.SaveChangesAsync(cancellationToken);
         return await GetCreditPolicySettingsAsync(cancellationToken);
     }
-    public async Task<DiscountCouponDto> UpsertDiscountCouponAsync(DiscountCouponUpsertDto request, CancellationToken cancellationToken)
+    public async Task<DiscountCouponDto> SaveDiscountCouponAsync(DiscountCouponUpsertDto request, CancellationToken cancellationToken)
     {
         int? tenantId = currentUserService.IsSuperAdmin ? null : currentUserService.ClientTenantId;
         string code = request.Code.Trim().ToUpperInvariant();
