@@ -12,13 +12,8 @@ public static class ApiEndpoints
     {
         var api = app.MapGroup("/api");
 
-        // Login answers 400 with the service's message when it fails, as a broken rule does.
         var auth = api.MapGroup("/auth");
-        auth.MapPost("/login", async (LoginRequestDto request, IOwnerAdminService service, CancellationToken ct) =>
-        {
-            var result = await service.LoginAsync(request, ct);
-            return result.IsSuccess ? Results.Ok(result) : Results.BadRequest(result);
-        });
+        auth.MapPost("/login", (LoginRequestDto request, IOwnerAdminService service, CancellationToken ct) => service.LoginAsync(request, ct));
         auth.MapGet("/session", (HttpContext context, IOwnerAdminService service, CancellationToken ct) => service.GetSessionUserAsync(BearerToken(context), ct));
         auth.MapPost("/logout", (HttpContext context, IOwnerAdminService service, CancellationToken ct) => service.LogoutAsync(BearerToken(context), ct));
 

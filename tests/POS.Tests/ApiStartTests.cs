@@ -20,8 +20,8 @@ public class ApiStartTests : IClassFixture<WebApplicationFactory<Program>>
         Assert.Equal(HttpStatusCode.Unauthorized, dashboard.StatusCode);
 
         var login = await client.PostAsJsonAsync("/api/auth/login", new { userName = "", password = "secret" });
-        Assert.Equal(HttpStatusCode.BadRequest, login.StatusCode);
         var body = await login.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(body.GetProperty("isSuccess").GetBoolean());
         Assert.Equal("User name and password are required.", body.GetProperty("message").GetString());
     }
 }

@@ -262,7 +262,9 @@ public class InvoiceService : IInvoiceService
                 Code = request.CouponCode,
                 CustomerPhone = request.CustomerPhone ?? customer?.PhoneNumber ?? string.Empty,
                 OutletId = outlet.Id,
-                SubTotal = invoice.SubTotal - billDiscount
+                SubTotal = invoice.SubTotal - billDiscount,
+                ProductIds = lines.Select(line => line.Product.Id).Distinct().ToList(),
+                CategoryIds = lines.Select(line => line.Product.CategoryId).Distinct().ToList()
             }, false, cancellationToken);
             if (coupon is null || coupon.QuotedDiscount <= 0)
                 throw new BusinessRuleException("This coupon does not apply to the bill.");
