@@ -19,7 +19,10 @@ public sealed class PosFixture : IDisposable
 {
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
 
-    public PosFixture()
+    /// <summary>
+    /// configure runs after the program's registrations, so a test can put doubles in place.
+    /// </summary>
+    public PosFixture(Action<IServiceCollection>? configure = null)
     {
         _connection.Open();
         var services = new ServiceCollection()
@@ -28,6 +31,7 @@ public sealed class PosFixture : IDisposable
         services.AddSingleton(new DbContextOptionsBuilder<PosDbContext>().UseSqlite(_connection).Options);
         services.AddScoped<CurrentUserContext>();
         services.AddScoped<ICurrentUserContext>(provider => provider.GetRequiredService<CurrentUserContext>());
+        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
 
         using var scope = Services.CreateScope();

@@ -115,7 +115,7 @@ SET Status = {1},
     RecalledByUserId = {2},
     RecalledByStaffUserId = {3},
     RecalledByName = {4},
-    ModifiedAt = {5}
+    UpdatedAt = {5}
 WHERE Id = {0} AND Status = {6};";
 
         // ExecuteSqlRawAsync sends {0}..{6} as parameters, not spliced text; null user ids must
