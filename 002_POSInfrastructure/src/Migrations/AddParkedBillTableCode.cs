@@ -2,6 +2,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace POS.Infrastructure.Migrations;
 
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
+[Migration("20260715104500_AddParkedBillTableCode")]
 public class AddParkedBillTableCode : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)

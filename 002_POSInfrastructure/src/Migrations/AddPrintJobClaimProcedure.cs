@@ -1,5 +1,6 @@
 namespace POS.Infrastructure.Migrations;
 
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
 [Microsoft.EntityFrameworkCore.Migrations.Migration("20260705173000_AddPrintJobClaimProcedure")]
 public class AddPrintJobClaimProcedure : Microsoft.EntityFrameworkCore.Migrations.Migration
 {

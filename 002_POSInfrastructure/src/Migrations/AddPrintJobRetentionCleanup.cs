@@ -7,6 +7,7 @@ namespace POS.Infrastructure.Migrations
     /// <summary>
     /// Purges HtmlContent and TextContent from already-printed jobs and adds a purge SP.
     /// </summary>
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
     [Migration("20260706161000_AddPrintJobRetentionCleanup")]
     public class AddPrintJobRetentionCleanup : Migration
     {

@@ -7,6 +7,7 @@ namespace POS.Infrastructure.Migrations
     /// <summary>
     /// Adds the PrintRetentionSettings table and its stored procedures.
     /// </summary>
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
     [Migration("20260706163500_AddPrintRetentionSettings")]
     public class AddPrintRetentionSettings : Migration
     {

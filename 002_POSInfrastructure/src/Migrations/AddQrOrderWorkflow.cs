@@ -14,6 +14,8 @@ namespace POS.Infrastructure.Migrations
     /// All additions are nullable or carry a default so no row-level rewrite
     /// is required.
     /// </summary>
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
+    [Migration("20260617033000_AddQrOrderWorkflow")]
     public class AddQrOrderWorkflow : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -9,6 +9,8 @@ namespace POS.Infrastructure.Migrations;
 /// procedures so they read and write it. Down restores the procedures without the profile before
 /// dropping the column.
 /// </summary>
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
+[Migration("20260706170000_AddReceiptPrintProfiles")]
 public class AddReceiptPrintProfiles : Migration
 {
     /// <summary>

@@ -4,9 +4,10 @@ namespace POS.Infrastructure.Migrations;
 
 /// <summary>
 /// Adds the Receipt.DefaultPaperProfile setting to the receipt template read and save procedures,
-/// which keep their settings as key/value rows in dbo.AppSettings. The class has no Migration
-/// attribute, so EF Core will not discover it unless one is supplied elsewhere.
+/// which keep their settings as key/value rows in dbo.AppSettings.
 /// </summary>
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
+[Migration("20260706171500_FixReceiptTemplateSaveProcedure")]
 public class FixReceiptTemplateSaveProcedure : Migration
 {
     /// <summary>

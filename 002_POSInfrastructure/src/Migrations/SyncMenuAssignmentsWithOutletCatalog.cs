@@ -4,6 +4,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace POS.Infrastructure.Migrations
 {
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(POS.Infrastructure.Data.PosDbContext))]
+    [Migration("20260702204500_SyncMenuAssignmentsWithOutletCatalog")]
     public class SyncMenuAssignmentsWithOutletCatalog : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
