@@ -6,6 +6,7 @@ using POS.Infrastructure.Data;
 using POS.Infrastructure.Repositories;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
+using POS.Shared.Enums;
 
 namespace POS.Tests;
 
@@ -190,6 +191,24 @@ public static class ShopData
         IsActive = true,
         CreatedAt = DateTime.UtcNow,
         UpdatedAt = DateTime.UtcNow
+    });
+
+    /// <summary>
+    /// An invoice written straight to the database, for the jobs that only read invoices.
+    /// </summary>
+    public static Invoice AddInvoice(this PosFixture fixture, Outlet outlet, DateTime date, decimal total, int? shiftId = null,
+        bool isReturn = false, params (PaymentMethod Method, decimal Amount)[] payments) => fixture.Add(new Invoice
+    {
+        ClientTenantId = outlet.ClientTenantId,
+        OutletId = outlet.Id,
+        ShiftSessionId = shiftId,
+        InvoiceNumber = $"SEED-{Guid.NewGuid():N}",
+        InvoiceDate = date,
+        ServiceMode = "Dine In",
+        SubTotal = total,
+        GrandTotal = total,
+        IsSalesReturn = isReturn,
+        Payments = payments.Select(payment => new Payment { Method = payment.Method, Amount = payment.Amount, PaymentDate = date }).ToList()
     });
 
     /// <summary>
