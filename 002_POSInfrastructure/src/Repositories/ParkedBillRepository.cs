@@ -118,17 +118,17 @@ SET Status = {1},
     UpdatedAt = {5}
 WHERE Id = {0} AND Status = {6};";
 
-        // ExecuteSqlRawAsync sends {0}..{6} as parameters, not spliced text; null user ids must
-        // become DBNull.Value or the value cannot be bound. This runs at once and bypasses the
-        // change tracker, so tracked copies of the bill keep their old Status.
+        // ExecuteSqlRawAsync sends {0}..{6} as parameters, not spliced text; a null user id is
+        // sent as SQL NULL. This runs at once and bypasses the change tracker, so tracked copies
+        // of the bill keep their old Status.
         var affected = await _dbContext.Database.ExecuteSqlRawAsync(
             sql,
             new object?[]
             {
                 id,
                 status,
-                (object?)userId ?? DBNull.Value,
-                (object?)staffUserId ?? DBNull.Value,
+                userId,
+                staffUserId,
                 actorName,
                 utcNow,
                 "Open",
