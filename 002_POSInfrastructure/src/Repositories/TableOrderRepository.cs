@@ -157,8 +157,13 @@ public class TableOrderRepository : ITableOrderRepository
             .ThenInclude(item => item.ProductVariant)
             .FirstOrDefaultAsync(order => order.Id == orderId, cancellationToken);
 
+    /// <summary>
+    /// Read without tracking: callers take only the id, and then read the order again after its
+    /// status has changed in SQL, which a tracked copy would hide.
+    /// </summary>
     public Task<TableOrder?> GetPendingExternalOrderByTableCodeAsync(string tableCode, CancellationToken cancellationToken = default)
         => VisibleOrders()
+            .AsNoTracking()
             .Include(order => order.DiningTable)
             .Include(order => order.Items)
             .ThenInclude(item => item.Product)
