@@ -138,7 +138,7 @@ public sealed class CatalogueTests : IDisposable
         var names = await _shop.As<IProductService, List<ProductVariantNameDto>>(owner, service => service.GetVariantNamesAsync());
         Assert.Equal(["Large", "Small"], names.Select(name => name.Name));
 
-        await _shop.As<IProductService, ProductUomDto>(owner, service => service.SaveUomAsync(new() { Name = " Kilogram ", Code = "kg", IsActive = true }));
+        await _shop.As<IProductService, ProductUomDto?>(owner, service => service.SaveUomAsync(new() { Name = " Kilogram ", Code = "kg", IsActive = true }));
         var units = await _shop.As<IProductService, List<ProductUomDto>>(owner, service => service.GetUomsAsync());
         Assert.Equal(("Kilogram", "kg"), (Assert.Single(units).Name, units[0].Code));
 

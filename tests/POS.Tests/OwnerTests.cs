@@ -59,7 +59,7 @@ public sealed class OwnerTests : IDisposable
     private Task<LoginResultDto> Login(string userName, string password)
         => _shop.As<IOwnerAdminService, LoginResultDto>(null, service => service.LoginAsync(new() { UserName = userName, Password = password }));
 
-    private Task<AuthUserDto?> SessionUser(string? token)
+    private Task<AuthUserDto?> SessionUser(string token)
         => _shop.As<IOwnerAdminService, AuthUserDto?>(null, service => service.GetSessionUserAsync(token));
 
     [Fact]

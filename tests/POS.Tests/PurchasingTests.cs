@@ -60,11 +60,11 @@ public sealed class PurchasingTests : IDisposable
             GoodsReceiptNoteId = grnId, Lines = [new() { GoodsReceiptNoteLineId = lineId, QuantityReturned = quantity }]
         }));
 
-    private Task<PurchaseOrderDto> Order(params PurchaseOrderLineDto[] lines)
-        => _shop.As<IPurchaseOrderService, PurchaseOrderDto>(_owner, service => service.CreateFromReorderAsync(new()
+    private async Task<PurchaseOrderDto> Order(params PurchaseOrderLineDto[] lines)
+        => (await _shop.As<IPurchaseOrderService, PurchaseOrderDto?>(_owner, service => service.CreateFromReorderAsync(new()
         {
             OutletId = _outlet.Id, SupplierId = _agro.Id, Notes = " weekly ", Lines = lines.ToList()
-        }));
+        })))!;
 
     private int Stock(Product product) => _shop.Read(db => db.Products.Find(product.Id)!.StockQuantity);
 
@@ -115,7 +115,7 @@ public sealed class PurchasingTests : IDisposable
 
         var listed = await _shop.As<IGrnService, List<GrnListDto>>(_owner, service => service.GetGrnsAsync(new() { Status = "Completed" }));
         Assert.Equal(("Agro", 661m), (Assert.Single(listed).SupplierName, listed[0].GrandTotal));
-        var detail = await _shop.As<IGrnService, GrnDetailDto?>(_owner, service => service.GetGrnAsync(completed.Id));
+        var detail = await _shop.As<IGrnService, GrnDetailDto>(_owner, service => service.GetGrnAsync(completed.Id));
         Assert.Equal([12, 4], detail!.Lines.Select(line => line.ReturnableQuantity));
 
         await Fails<BusinessRuleException>(() => Draft(request), "Completed GRN cannot be edited.");
@@ -179,9 +179,9 @@ public sealed class PurchasingTests : IDisposable
         Assert.Equal((ReferenceType.PurchaseReturn, returned.Id, 3), (movement.ReferenceType, movement.ReferenceId!.Value, movement.Quantity));
         var listed = await _shop.As<IGrnService, List<PurchaseReturnDto>>(_owner, service => service.GetPurchaseReturnsAsync(new() { SupplierId = _agro.Id }));
         Assert.Equal((grn.GrnNumber, "Agro"), (Assert.Single(listed).GrnNumber, listed[0].SupplierName));
-        var detail = await _shop.As<IGrnService, PurchaseReturnDto?>(_owner, service => service.GetPurchaseReturnAsync(returned.Id));
+        var detail = await _shop.As<IGrnService, PurchaseReturnDto>(_owner, service => service.GetPurchaseReturnAsync(returned.Id));
         Assert.Equal(("Rice", 3, 56m), (Assert.Single(detail!.Lines).ProductName, detail.Lines[0].QuantityReturned, detail.Lines[0].UnitCost));
-        var grnDetail = await _shop.As<IGrnService, GrnDetailDto?>(_owner, service => service.GetGrnAsync(grn.Id));
+        var grnDetail = await _shop.As<IGrnService, GrnDetailDto>(_owner, service => service.GetGrnAsync(grn.Id));
         Assert.Equal((3, 9), (grnDetail!.Lines[0].ReturnedQuantity, grnDetail.Lines[0].ReturnableQuantity));
 
         await Fails<BusinessRuleException>(() => Return(grn.Id, lineId, 10), "Rice has only 9 returnable quantity.");

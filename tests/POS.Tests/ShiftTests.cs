@@ -24,8 +24,11 @@ public sealed class ShiftTests : IDisposable
 
     public void Dispose() => _shop.Dispose();
 
-    private Task<ShiftSummaryDto> Close(AuthUserDto user, CloseShiftDto request)
-        => _shop.As<IShiftService, ShiftSummaryDto>(user, service => service.CloseAsync(request));
+    private async Task<ShiftSummaryDto> Close(AuthUserDto user, CloseShiftDto request)
+        => (await _shop.As<IShiftService, ShiftSummaryDto?>(user, service => service.CloseAsync(request)))!;
+
+    private async Task<ShiftSummaryDto> Current()
+        => (await _shop.As<IShiftService, ShiftSummaryDto?>(_owner, service => service.GetCurrentAsync(_outlet.Id)))!;
 
     private Task<ShiftSummaryDto?> ById(AuthUserDto user, int id)
         => _shop.As<IShiftService, ShiftSummaryDto?>(user, service => service.GetByIdAsync(id));
@@ -38,8 +41,8 @@ public sealed class ShiftTests : IDisposable
     {
         var shift = await _shop.OpenShift(_owner, _outlet.Id, 500);
         Assert.Equal(("Open", 500m, true), (shift.Status, shift.OpeningCash, shift.IsOwnedByCurrentUser));
-        Assert.Equal(shift.Id, (await _shop.As<IShiftService, ShiftSummaryDto>(_owner, service => service.GetCurrentAsync(_outlet.Id))).Id);
-        Assert.Equal(shift.Id, (await _shop.As<IShiftService, ShiftSummaryDto>(_owner, service => service.RequireUsableOpenShiftAsync(_outlet.Id))).Id);
+        Assert.Equal(shift.Id, (await Current()).Id);
+        Assert.Equal(shift.Id, (await _shop.As<IShiftService, ShiftSummaryDto?>(_owner, service => service.RequireUsableOpenShiftAsync(_outlet.Id)))!.Id);
         await Fails<BusinessRuleException>(() => _shop.OpenShift(_owner, _outlet.Id), "Owner 1 already has an open shift at this outlet.");
 
         var now = DateTime.UtcNow;
@@ -59,7 +62,7 @@ public sealed class ShiftTests : IDisposable
         Assert.Equal(("Cash", 1), (Assert.Single(closed.ReconciliationLines).PaymentLabel, closed.ReconciliationLines[0].DisplayOrder));
         Assert.Equal(closed.Id, Assert.Single(await History(_owner)).Id);
         Assert.Equal((740m, -10m), ((await ById(_owner, shift.Id))!.CountedCash, (await ById(_owner, shift.Id))!.CashVariance));
-        var next = await _shop.As<IShiftService, ShiftSummaryDto>(_owner, service => service.GetCurrentAsync(_outlet.Id));
+        var next = await Current();
         Assert.Equal((0, 740m), (next.Id, next.SuggestedOpeningCash));
     }
 

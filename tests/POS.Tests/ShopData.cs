@@ -214,8 +214,8 @@ public static class ShopData
     /// <summary>
     /// Opens the caller's shift at the outlet through the shift service, as billing needs.
     /// </summary>
-    public static Task<ShiftSummaryDto> OpenShift(this PosFixture fixture, AuthUserDto user, int outletId, decimal openingCash = 0)
-        => fixture.As<IShiftService, ShiftSummaryDto>(user, shifts => shifts.OpenAsync(new OpenShiftDto { OutletId = outletId, OpeningCash = openingCash }));
+    public static async Task<ShiftSummaryDto> OpenShift(this PosFixture fixture, AuthUserDto user, int outletId, decimal openingCash = 0)
+        => (await fixture.As<IShiftService, ShiftSummaryDto?>(user, shifts => shifts.OpenAsync(new OpenShiftDto { OutletId = outletId, OpeningCash = openingCash })))!;
 
     public static async Task<T> Fails<T>(Func<Task> call, string message) where T : Exception
     {

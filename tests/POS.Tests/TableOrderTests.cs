@@ -47,8 +47,8 @@ public sealed class TableOrderTests : IDisposable
     private Task<List<DiningTableDto>> Tables(AuthUserDto? user = null)
         => _shop.As<ITableOrderService, List<DiningTableDto>>(user ?? _owner, service => service.GetTablesAsync());
 
-    private Task<TableOrderDto> Save(string tableCode, params TableOrderItemDto[] items)
-        => _shop.As<ITableOrderService, TableOrderDto>(_owner, service => service.SaveAsync(tableCode, new() { ServiceMode = "Dine In", Items = items.ToList() }));
+    private async Task<TableOrderDto> Save(string tableCode, params TableOrderItemDto[] items)
+        => (await _shop.As<ITableOrderService, TableOrderDto?>(_owner, service => service.SaveAsync(tableCode, new() { ServiceMode = "Dine In", Items = items.ToList() })))!;
 
     private Task<DigitalMenuOrderResultDto> GuestOrder(string tableCode, params DigitalMenuOrderLineDto[] lines)
         => _shop.As<IDigitalMenuService, DigitalMenuOrderResultDto>(null, service => service.SubmitOrderAsync(_outlet.Id, new()
@@ -56,7 +56,7 @@ public sealed class TableOrderTests : IDisposable
             TableCode = tableCode, CustomerName = "Ria", Items = lines.ToList()
         }));
 
-    private Task<TableOrderDto> Queue(Func<ITableOrderService, Task<TableOrderDto>> call) => _shop.As(_owner, call);
+    private async Task<TableOrderDto> Queue(Func<ITableOrderService, Task<TableOrderDto?>> call) => (await _shop.As(_owner, call))!;
 
     private DiningTableStatus TableStatus(string code) => _shop.Read(db => db.DiningTables.Single(table => table.Code == code).Status);
 
@@ -102,7 +102,7 @@ public sealed class TableOrderTests : IDisposable
     [Fact]
     public async Task The_digital_menu_shows_what_can_be_ordered_and_takes_a_guests_order_for_confirmation()
     {
-        var menu = await _shop.As<IDigitalMenuService, DigitalMenuDto>(null, service => service.GetMenuAsync(_outlet.Id, " T1 "));
+        var menu = (await _shop.As<IDigitalMenuService, DigitalMenuDto?>(null, service => service.GetMenuAsync(_outlet.Id, " T1 ")))!;
         Assert.Equal(("T1", "All day"), (menu.TableCode, menu.MenuName));
         Assert.Equal([("Paneer", 180m), ("Soup", 80m)], menu.Items.Select(item => (item.ProductName, item.Price)));
         Assert.Equal(("Kitchen", 2), (Assert.Single(menu.Categories).Name, menu.Categories[0].ItemCount));
@@ -123,7 +123,7 @@ public sealed class TableOrderTests : IDisposable
     [Fact]
     public async Task The_digital_menu_refuses_unknown_tables_unlisted_items_short_stock_and_menus_out_of_schedule()
     {
-        await Fails<BusinessRuleException>(() => _shop.As<IDigitalMenuService, DigitalMenuDto>(null, service => service.GetMenuAsync(_outlet.Id, "T9")),
+        await Fails<BusinessRuleException>(() => _shop.As<IDigitalMenuService, DigitalMenuDto?>(null, service => service.GetMenuAsync(_outlet.Id, "T9")),
             "Table T9 is not available for this outlet.");
         await Fails<BusinessRuleException>(() => GuestOrder("T1", new DigitalMenuOrderLineDto { ProductId = _paneer.Id, Quantity = 11 }), "Paneer does not have enough stock.");
         var unlisted = _shop.AddProduct(_shop.AddCategory(_outlet, "Bar"), "Cola", 50, 5);
@@ -136,7 +136,7 @@ public sealed class TableOrderTests : IDisposable
             db.Menus.Find(_menu.Id)!.ActiveTo = DateTime.Now.AddDays(-1);
             return db.SaveChanges();
         });
-        await Fails<BusinessRuleException>(() => _shop.As<IDigitalMenuService, DigitalMenuDto>(null, service => service.GetMenuAsync(_outlet.Id, "T1")),
+        await Fails<BusinessRuleException>(() => _shop.As<IDigitalMenuService, DigitalMenuDto?>(null, service => service.GetMenuAsync(_outlet.Id, "T1")),
             "No active dine-in menu is published for this outlet.");
     }
 
