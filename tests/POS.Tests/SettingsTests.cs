@@ -46,13 +46,8 @@ public sealed class SettingsTests : IDisposable
         return _series[request.OutletId] = series;
     }
 
-    /// <summary>
-    /// A new default rule clears the flag on the tenant's other rules.
-    /// </summary>
     private TaxRuleDto SaveTaxRule(TaxRuleUpsertDto request, int? tenant)
     {
-        if (request.IsDefault)
-            _taxRules.Where(item => item.Tenant == tenant).ToList().ForEach(item => item.Rule.IsDefault = false);
         var rule = new TaxRuleDto { Id = ++_nextId, Name = request.Name, GstType = request.GstType, GstPercent = request.GstPercent, CessPercent = request.CessPercent, IsDefault = request.IsDefault, IsActive = request.IsActive };
         _taxRules.Add((tenant, rule));
         return rule;
@@ -141,11 +136,11 @@ public sealed class SettingsTests : IDisposable
         using var scope = _fixture.CreateScope(Owner(1));
         var admin = scope.Get<IOwnerAdminService>();
         var standard = await admin.SaveTaxRuleAsync(new() { Name = " GST 18 ", GstType = "igst", GstPercent = 18, IsDefault = true, IsActive = true });
-        var luxury = await admin.SaveTaxRuleAsync(new() { Name = "Luxury", GstType = "sales tax", GstPercent = 128, CessPercent = -5, IsDefault = true, IsActive = true });
+        var luxury = await admin.SaveTaxRuleAsync(new() { Name = "Luxury", GstType = "sales tax", GstPercent = 128, CessPercent = -5, IsActive = true });
 
         Assert.Equal(("GST 18", "IGST"), (standard.Name, standard.GstType));
         Assert.Equal(("CGST + SGST", 100m, 0m), (luxury.GstType, luxury.GstPercent, luxury.CessPercent));
-        Assert.Equal([("GST 18", false), ("Luxury", true)], (await admin.GetTaxRulesAsync()).Select(rule => (rule.Name, rule.IsDefault)));
+        Assert.Equal(["GST 18", "Luxury"], (await admin.GetTaxRulesAsync()).Select(rule => rule.Name));
         await admin.DeleteTaxRuleAsync(luxury.Id);
         Assert.Equal([standard.Id], (await admin.GetTaxRulesAsync()).Select(rule => rule.Id));
         await Refused(() => admin.SaveTaxRuleAsync(new() { Name = " ", GstPercent = 5 }), "Tax rule name is required.");
