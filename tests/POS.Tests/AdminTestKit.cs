@@ -42,9 +42,7 @@ public static class AdminTestKit
     public static IServiceCollection AddCallerDouble<TService, TImplementation>(this IServiceCollection services, Action<RepositoryDouble<TService>, ICurrentUserContext> replace)
         where TService : class
         where TImplementation : class, TService
-        => services.AddScoped(provider => RepositoryDouble<TService>.Wrap(
-            ActivatorUtilities.CreateInstance<TImplementation>(provider),
-            repositoryDouble => replace(repositoryDouble, provider.GetRequiredService<ICurrentUserContext>())));
+        => services.AddDouble<TService, TImplementation>((repositoryDouble, provider, _) => replace(repositoryDouble, provider.GetRequiredService<ICurrentUserContext>()));
 
     public static Task<T> Done<T>(T value) => Task.FromResult(value);
 

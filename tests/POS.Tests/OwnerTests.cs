@@ -22,7 +22,7 @@ public sealed class OwnerTests : IDisposable
         _shop = NewShop(configure: services =>
             // Sign-in runs dbo.usp_Auth_* and the dashboard totals dbo.usp_OwnerAdmin_GetDashboard,
             // stored procedures SQLite cannot run; the dashboard's trend is the real repository's.
-            services.AddDoubleWith<IOwnerAdminRepository, OwnerAdminRepository>((d, provider, inner) => d
+            services.AddDouble<IOwnerAdminRepository, OwnerAdminRepository>((d, provider, inner) => d
                 .Replace("LoginAsync", args => Task.FromResult(SignIn((LoginRequestDto)args[0]!, (string)args[1]!, (DateTime)args[2]!)))
                 .Replace("GetSessionUserAsync", args => Task.FromResult(
                     _sessions.TryGetValue((string)args[0]!, out var session) && session.ExpiresAt > DateTime.UtcNow ? session.User : null))

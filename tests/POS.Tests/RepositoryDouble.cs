@@ -53,5 +53,17 @@ public static class RepositoryDoubleExtensions
     public static IServiceCollection AddDouble<TService, TImplementation>(this IServiceCollection services, Action<RepositoryDouble<TService>> replace)
         where TService : class
         where TImplementation : class, TService
-        => services.AddScoped(provider => RepositoryDouble<TService>.Wrap(ActivatorUtilities.CreateInstance<TImplementation>(provider), replace));
+        => services.AddDouble<TService, TImplementation>((repositoryDouble, _, _) => replace(repositoryDouble));
+
+    /// <summary>
+    /// The same, for replaced members that use the request's services or the real repository.
+    /// </summary>
+    public static IServiceCollection AddDouble<TService, TImplementation>(this IServiceCollection services, Action<RepositoryDouble<TService>, IServiceProvider, TImplementation> replace)
+        where TService : class
+        where TImplementation : class, TService
+        => services.AddScoped(provider =>
+        {
+            var inner = ActivatorUtilities.CreateInstance<TImplementation>(provider);
+            return RepositoryDouble<TService>.Wrap(inner, repositoryDouble => replace(repositoryDouble, provider, inner));
+        });
 }

@@ -56,7 +56,7 @@ public static class ShopData
             services.AddDouble<ITenantFeatureRepository, TenantFeatureRepository>(d => d
                 .Replace("IsEnabledAsync", args => Task.FromResult(
                     args[0] is not int tenantId || tenantId <= 0 || sql.EnabledFeatures.Contains((string)args[1]!))));
-            services.AddDoubleWith<IOwnerAdminRepository, OwnerAdminRepository>((d, provider, _) => d
+            services.AddDouble<IOwnerAdminRepository, OwnerAdminRepository>((d, provider, _) => d
                 .Replace("GetClientTaxProfileAsync", args =>
                 {
                     var user = provider.GetRequiredService<ICurrentUserContext>();
@@ -68,7 +68,7 @@ public static class ShopData
                         RequireHsnForGstBilling = sql.RequireHsn
                     });
                 }));
-            services.AddDoubleWith<IProductRepository, ProductRepository>((d, provider, _) => d
+            services.AddDouble<IProductRepository, ProductRepository>((d, provider, _) => d
                 .Replace("GetLastGeneratedBarcodeAsync", args =>
                 {
                     var db = provider.GetRequiredService<PosDbContext>();
@@ -83,20 +83,6 @@ public static class ShopData
             configure?.Invoke(services);
         });
     }
-
-    /// <summary>
-    /// A double whose replaced members may use the request's services and the real repository.
-    /// </summary>
-    public static IServiceCollection AddDoubleWith<TService, TImplementation>(
-        this IServiceCollection services,
-        Action<RepositoryDouble<TService>, IServiceProvider, TImplementation> replace)
-        where TService : class
-        where TImplementation : class, TService
-        => services.AddScoped(provider =>
-        {
-            var inner = ActivatorUtilities.CreateInstance<TImplementation>(provider);
-            return RepositoryDouble<TService>.Wrap(inner, d => replace(d, provider, inner));
-        });
 
     public static AuthUserDto Owner(int tenantId, params int[] outletIds) => new()
     {
