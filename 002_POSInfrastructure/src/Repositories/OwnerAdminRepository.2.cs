@@ -494,7 +494,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
             .ToList();
     }
 
-    private static string GetString(System.Data.IDataRecord reader, string name)
+    internal static string GetString(System.Data.IDataRecord reader, string name)
     {
         // GetOrdinal throws when the column is not in the result set. That is why optional columns
         // elsewhere are guarded with HasColumn before they are read. A SQL NULL maps to an empty
@@ -503,7 +503,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         return reader.IsDBNull(ordinal) ? string.Empty : reader.GetString(ordinal);
     }
 
-    private static int GetInt32(System.Data.IDataRecord reader, string name)
+    internal static int GetInt32(System.Data.IDataRecord reader, string name)
     {
         var ordinal = reader.GetOrdinal(name);
         // Convert.ToInt32 accepts any numeric column type, such as tinyint, smallint or bigint,
@@ -519,7 +519,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         return reader.IsDBNull(ordinal) ? 0 : Convert.ToInt64(reader.GetValue(ordinal));
     }
 
-    private static int? GetNullableInt32(System.Data.IDataRecord reader, string name)
+    internal static int? GetNullableInt32(System.Data.IDataRecord reader, string name)
     {
         var ordinal = reader.GetOrdinal(name);
         // Unlike GetInt32, this keeps NULL as null, for optional foreign keys such as an owner or

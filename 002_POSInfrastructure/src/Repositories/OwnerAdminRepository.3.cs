@@ -17,7 +17,7 @@ namespace POS.Infrastructure.Repositories
             return reader.IsDBNull(ordinal) ? null : Convert.ToDecimal(reader.GetValue(ordinal));
         }
 
-        private static DateTime GetDateTime(IDataRecord reader, string name)
+        internal static DateTime GetDateTime(IDataRecord reader, string name)
         {
             var ordinal = reader.GetOrdinal(name);
             // A null becomes DateTime.MinValue, so callers cannot tell a missing value from a real
@@ -31,7 +31,7 @@ namespace POS.Infrastructure.Repositories
             return reader.IsDBNull(ordinal) ? fallback : Convert.ToDateTime(reader.GetValue(ordinal));
         }
 
-        private static bool GetBoolean(IDataRecord reader, string name)
+        internal static bool GetBoolean(IDataRecord reader, string name)
         {
             var ordinal = reader.GetOrdinal(name);
             // A null reads as false, so a missing flag is treated as off.
