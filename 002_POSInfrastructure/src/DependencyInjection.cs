@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using POS.Application.Interfaces.Repositories;
+using POS.Application.Interfaces.Services;
 using POS.Infrastructure.Data;
 using POS.Infrastructure.Repositories;
 
@@ -10,14 +11,16 @@ namespace POS.Infrastructure;
 public static class DependencyInjection
 {
     /// <summary>
-    /// Registers PosDbContext on the SQL Server named by ConnectionStrings:PosDb, the same scoped
-    /// context as the unit of work, and every repository as scoped. Returns the same collection so
-    /// calls can be chained.
+    /// Registers PosDbContext on the SQL Server named by ConnectionStrings:PosDb, its connection
+    /// carrying the request caller's tenant for the row security policy, the same scoped context as
+    /// the unit of work, and every repository as scoped. Returns the same collection so calls can
+    /// be chained.
     /// </summary>
     public static IServiceCollection AddInfrastructure(this IServiceCollection services, IConfiguration configuration)
     {
-        services.AddDbContext<PosDbContext>(options =>
-            options.UseSqlServer(configuration.GetConnectionString("PosDb")));
+        services.AddDbContext<PosDbContext>((provider, options) =>
+            options.UseSqlServer(configuration.GetConnectionString("PosDb"))
+                .AddInterceptors(new TenantSessionContextInterceptor(provider.GetRequiredService<ICurrentUserContext>())));
         services.AddScoped<IUnitOfWork>(provider => provider.GetRequiredService<PosDbContext>());
 
         services.AddScoped<ICategoryRepository, CategoryRepository>();
