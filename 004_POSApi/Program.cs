@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using POS.Api;
 using POS.Api.Endpoints;
 using POS.Application;
@@ -15,8 +16,9 @@ builder.Services.AddScoped<ICurrentUserContext>(provider => provider.GetRequired
 var app = builder.Build();
 
 // Every request but login and the guests' digital menu needs the session of its bearer token; the
-// session user becomes the request's CurrentUserContext. Business rule faults answer 400 and
-// refused actions 403, each with its message.
+// session user becomes the request's CurrentUserContext. Business rule faults and the errors the
+// stored procedures raise themselves (THROW 50000 and up) answer 400, refused actions 403, each with
+// its message.
 app.Use(async (context, next) =>
 {
     try
@@ -35,7 +37,7 @@ app.Use(async (context, next) =>
         }
         await next(context);
     }
-    catch (BusinessRuleException ex)
+    catch (Exception ex) when (ex is BusinessRuleException or SqlException { Number: >= 50000 })
     {
         await Results.BadRequest(new { message = ex.Message }).ExecuteAsync(context);
     }
