@@ -109,7 +109,8 @@ public sealed class AccessTests : IDisposable
             CreatedAt = DateTime.UtcNow, ExpiresAt = DateTime.UtcNow.AddMinutes(10)
         };
         _otps.Add(otp);
-        return otp;
+        // The insert reads the new row back, so the caller gets a copy, not the stored request.
+        return new() { Id = otp.Id, ActionCode = otp.ActionCode, OtpCode = otp.OtpCode, ExpiresAt = otp.ExpiresAt };
     }
 
     /// <summary>
@@ -211,8 +212,10 @@ public sealed class AccessTests : IDisposable
         var byPin = await admin.ValidateApprovalAsync(new() { ActionCode = "bill.void", OutletId = 1, Pin = "2468", BillToken = "B-17" });
         Assert.Equal((true, true, "Meena"), (byPin.IsRequired, byPin.IsApproved, byPin.ApprovedByName));
         var otp = await admin.CreateApprovalOtpAsync(new() { ActionCode = "bill.void", OutletId = 1, Amount = 450, CustomerName = "Ravi" });
-        Assert.Equal([otp.Id], (await admin.GetPendingApprovalOtpsAsync()).Select(request => request.Id));
-        Assert.True((await admin.ValidateApprovalOtpAsync(new() { RequestId = otp.Id, OtpCode = $" {otp.OtpCode} " })).IsApproved);
+        Assert.Empty(otp.OtpCode);
+        var pending = Assert.Single(await admin.GetPendingApprovalOtpsAsync());
+        Assert.Equal(otp.Id, pending.Id);
+        Assert.True((await admin.ValidateApprovalOtpAsync(new() { RequestId = otp.Id, OtpCode = $" {pending.OtpCode} " })).IsApproved);
         Assert.Empty(await admin.GetPendingApprovalOtpsAsync());
         Assert.Equal(["Approved by OTP.", "Approved."], (await admin.GetApprovalAuditLogsAsync(new())).Select(log => log.Message));
         await Refused(() => admin.ValidateApprovalOtpAsync(new() { RequestId = otp.Id, OtpCode = "12345" }), "Approval OTP must be 6 digits.");

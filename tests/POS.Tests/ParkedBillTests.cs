@@ -59,11 +59,14 @@ public sealed class ParkedBillTests : IDisposable
         Assert.Equal("7", second.Token);
         Assert.Equal(new[] { first.Id, second.Id }.Order(), (await List()).Select(bill => bill.Id).Order());
 
-        var edited = await _shop.As<IParkedBillService, ParkedBillDto>(_owner, service => service.UpdateAsync(first.Id, Request((_tea, 3))));
+        var edit = Request((_tea, 3));
+        edit.CustomerId = _shop.Add(new Customer { ClientTenantId = 1, Name = "Asha", IsActive = true }).Id;
+        var edited = await _shop.As<IParkedBillService, ParkedBillDto>(_owner, service => service.UpdateAsync(first.Id, edit));
         Assert.Equal((first.Token, 3), (edited.Token, Assert.Single(edited.Items).Quantity));
+        Assert.Equal(1, _shop.Read(db => db.ParkedBillItems.Count(item => item.ProductId == _tea.Id)));
 
         var recalled = await Recall(first.Id);
-        Assert.Equal(("Recalled", "Owner 1", "Tea"), (recalled.Status, recalled.RecalledByName, Assert.Single(recalled.Items).ProductName));
+        Assert.Equal(("Recalled", "Owner 1", "Asha", "Tea"), (recalled.Status, recalled.RecalledByName, recalled.CustomerName, Assert.Single(recalled.Items).ProductName));
         await _shop.As<IParkedBillService>(_owner, service => service.DeleteAsync(second.Id));
         Assert.Empty(await List());
         Assert.Equal(["Recalled", "Removed"], _shop.Read(db => db.ParkedBills.Select(bill => bill.Status).Order().ToList()));

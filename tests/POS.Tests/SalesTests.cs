@@ -48,6 +48,7 @@ public sealed class SalesTests : IDisposable
         var today = DateTime.UtcNow.Date;
         _shop.AddInvoice(_outlet, today.AddHours(1), 100);
         _shop.AddInvoice(_outlet, today.AddHours(2), 50);
+        _shop.AddInvoice(_outlet, today.AddHours(3), 20, isReturn: true);
         _shop.AddInvoice(_outlet, today.AddDays(-40), 700);
         _shop.Add(new Customer { ClientTenantId = 1, Name = "Arun", IsActive = true });
         _shop.Add(new OperatingExpense { ClientTenantId = 1, OutletId = _outlet.Id, Amount = 30, ExpenseDate = today });
@@ -61,9 +62,9 @@ public sealed class SalesTests : IDisposable
         Assert.Equal((2, 1, 1), (summary.TotalProducts, summary.TotalCategories, summary.TotalCustomers));
         Assert.Equal(1, summary.LowStockProducts);
         Assert.Equal("Cake", Assert.Single(summary.LowStockItems).ProductName);
-        Assert.Equal((2, 150m, 150m), (summary.TodayInvoiceCount, summary.TodaySalesAmount, summary.MonthlySalesAmount));
-        Assert.Equal((30m, 30m, 120m), (summary.TodayOperatingExpenses, summary.MonthlyOperatingExpenses, summary.TodayNetAfterExpenses));
-        Assert.Equal([50m, 100m, 700m], summary.RecentSales.Select(sale => sale.GrandTotal));
+        Assert.Equal((3, 130m, 130m), (summary.TodayInvoiceCount, summary.TodaySalesAmount, summary.MonthlySalesAmount));
+        Assert.Equal((30m, 30m, 100m), (summary.TodayOperatingExpenses, summary.MonthlyOperatingExpenses, summary.TodayNetAfterExpenses));
+        Assert.Equal([20m, 50m, 100m, 700m], summary.RecentSales.Select(sale => sale.GrandTotal));
     }
 
     [Fact]

@@ -112,16 +112,19 @@ public sealed class StockTests : IDisposable
         Movement(_rice, StockMovementType.SaleOut, 3, 3, ReferenceType.CustomerInvoice);
         Movement(_rice, StockMovementType.Adjustment, 5, 2);
         Movement(_rice, StockMovementType.StockIn, 2, 1);
+        Movement(_salt, StockMovementType.StockIn, 20, 40);
 
         var ageing = await _shop.As<IInventoryService, InventoryAgeingReportDto>(_owner, service => service.GetAgeingAsync());
-        Assert.Equal([("Salt", "Dormant", 100), ("Rice", "Fresh", 3), ("Shirt - S", "Fresh", 0)],
+        Assert.Equal([("Salt", "Dormant", 40), ("Rice", "Fresh", 3), ("Shirt - S", "Fresh", 0)],
             ageing.Rows.Select(row => (row.DisplayName, row.Bucket, row.DaysSinceLastSale)));
         Assert.Equal((1, 80m, "No sale recorded"), (ageing.DormantItems, ageing.DormantStockValue, ageing.Rows[0].Recommendation));
 
-        Task<List<StockLedgerLineDto>> Ledger(DateTime? from)
-            => _shop.As<IInventoryService, List<StockLedgerLineDto>>(_owner, service => service.GetLedgerAsync(new() { ProductId = _rice.Id, OutletId = _outlet.Id, FromDate = from }));
-        Assert.Equal([(7, 2, 0), (5, 0, 0), (7, 0, 3), (10, 10, 0)], (await Ledger(null)).Select(line => (line.BalanceAfter, line.InQuantity, line.OutQuantity)));
-        Assert.Equal([7, 5], (await Ledger(DateTime.UtcNow.AddDays(-2.5))).Select(line => line.BalanceAfter));
+        Task<List<StockLedgerLineDto>> Ledger(DateTime? from, int? outletId)
+            => _shop.As<IInventoryService, List<StockLedgerLineDto>>(_owner, service => service.GetLedgerAsync(new() { ProductId = _rice.Id, OutletId = outletId, FromDate = from }));
+        Assert.Equal([(7, 2, 0), (5, 0, 0), (7, 0, 3), (10, 10, 0)], (await Ledger(null, _outlet.Id)).Select(line => (line.BalanceAfter, line.InQuantity, line.OutQuantity)));
+        Assert.Equal([7, 5], (await Ledger(DateTime.UtcNow.AddDays(-2.5), _outlet.Id)).Select(line => line.BalanceAfter));
+        // Without an outlet the ledger covers every outlet of the tenant.
+        Assert.Equal([7, 5, 7, 10], (await Ledger(null, null)).Select(line => line.BalanceAfter));
     }
 
     [Fact]

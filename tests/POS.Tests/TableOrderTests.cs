@@ -70,8 +70,10 @@ public sealed class TableOrderTests : IDisposable
         Assert.Equal(($"KOT-{_outlet.Id}-0001", "T1"), (opened.Token, opened.TableCode));
         Assert.Equal(DiningTableStatus.Reserved, TableStatus("T1"));
 
+        await Save("T1", new TableOrderItemDto { ProductId = _soup.Id, Quantity = 5, UnitPrice = 80 });
         var saved = await Save("T1", new() { ProductId = _paneer.Id, Quantity = 2, UnitPrice = 200 }, new() { ProductId = _soup.Id, Quantity = 1, UnitPrice = 80, Note = " less salt " });
         Assert.Equal([("Paneer", "Regular"), ("Soup", "less salt")], saved.Items.Select(item => (item.ProductName, item.Note)));
+        Assert.Equal(2, _shop.Read(db => db.TableOrderItems.Count()));
         var t1 = (await Tables())[0];
         Assert.Equal((DiningTableStatus.Occupied, 3, 480m, opened.Token), (t1.Status, t1.GuestCount, t1.Total, t1.Token));
 
@@ -162,6 +164,7 @@ public sealed class TableOrderTests : IDisposable
         var rejected = await Queue(service => service.RejectExternalAsync("T2"));
         Assert.Equal("Rejected", rejected.ExternalOrderStatus);
         Assert.NotNull(rejected.RejectedAt);
+        Assert.Equal(DiningTableStatus.Free, TableStatus("T2"));
         await Fails<BusinessRuleException>(() => Queue(service => service.RejectExternalAsync("T2")), "No active order found for table T2.");
         var done = await _shop.As<ITableOrderService, List<DigitalOrderQueueItemDto>>(_owner, service => service.GetExternalOrdersAsync("All"));
         Assert.Equal(["Food Ready", "Rejected"], done.Select(item => item.ExternalOrderStatus).Order());

@@ -55,8 +55,9 @@ public class DashboardService : IDashboardService
             .Where(expense => expense.ExpenseDate.Date == today)
             .Sum(expense => expense.Amount);
         var monthlyOperatingExpenses = operatingExpenses.Sum(expense => expense.Amount);
-        var todaySales = invoices.Where(x => x.InvoiceDate.Date == today).Sum(x => x.GrandTotal);
-        var monthlySales = invoices.Where(x => x.InvoiceDate.Date >= monthStart).Sum(x => x.GrandTotal);
+        // A sales return lowers the sales it falls in, as in the shift and sales reports.
+        var todaySales = invoices.Where(x => x.InvoiceDate.Date == today).Sum(x => (x.IsSalesReturn ? -1m : 1m) * x.GrandTotal);
+        var monthlySales = invoices.Where(x => x.InvoiceDate.Date >= monthStart).Sum(x => (x.IsSalesReturn ? -1m : 1m) * x.GrandTotal);
 
         // Net figures are sales minus expenses and can be negative: sales 1200 and expenses 450
         // give 750. Low stock uses <=, so stock 5 with reorder level 5 counts. The list shows the

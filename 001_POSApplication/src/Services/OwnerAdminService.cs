@@ -597,7 +597,7 @@ public class OwnerAdminService : IOwnerAdminService
         return _repository.SaveApprovalRuleAsync(request, cancellationToken);
     }
 
-    public Task<ApprovalOtpRequestDto> CreateApprovalOtpAsync(ApprovalOtpCreateDto request, CancellationToken cancellationToken = default)
+    public async Task<ApprovalOtpRequestDto> CreateApprovalOtpAsync(ApprovalOtpCreateDto request, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(request.ActionCode))
             throw new BusinessRuleException("Approval action is required.");
@@ -605,7 +605,10 @@ public class OwnerAdminService : IOwnerAdminService
             throw new BusinessRuleException("Outlet is required for OTP approval.");
         if (request.Amount <= 0)
             throw new BusinessRuleException("Credit amount is required for OTP approval.");
-        return _repository.CreateApprovalOtpAsync(request, cancellationToken);
+        // The code reaches the approvers only, through the pending list; the one asking gets none.
+        var created = await _repository.CreateApprovalOtpAsync(request, cancellationToken);
+        created.OtpCode = string.Empty;
+        return created;
     }
 
     public Task<ApprovalValidationResultDto> ValidateApprovalOtpAsync(ApprovalOtpValidateDto request, CancellationToken cancellationToken = default)

@@ -52,6 +52,10 @@ public class PosDbContext : DbContext, IUnitOfWork
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<AppSetting>().HasKey(setting => setting.Key);
+        // Lines belong to their bill, order or shift: a line taken out of the collection is deleted.
+        modelBuilder.Entity<ParkedBill>().HasMany(bill => bill.Items).WithOne().IsRequired();
+        modelBuilder.Entity<TableOrder>().HasMany(order => order.Items).WithOne().IsRequired();
+        modelBuilder.Entity<ShiftSession>().HasMany(shift => shift.ReconciliationLines).WithOne().IsRequired();
     }
 
     public async Task BeginTransactionAsync(CancellationToken cancellationToken = default)

@@ -243,7 +243,7 @@ IF OBJECT_ID(N'dbo.ShiftReconciliationLines', N'U') IS NULL
         PaymentLabel nvarchar(max) NOT NULL,
         PaymentMode nvarchar(max) NOT NULL,
         SystemAmount decimal(18,2) NOT NULL,
-        ShiftSessionId int NULL CONSTRAINT FK_ShiftReconciliationLines_ShiftSessions_ShiftSessionId REFERENCES dbo.ShiftSessions(Id) ON DELETE CASCADE
+        ShiftSessionId int NOT NULL CONSTRAINT FK_ShiftReconciliationLines_ShiftSessions_ShiftSessionId REFERENCES dbo.ShiftSessions(Id) ON DELETE CASCADE
     );");
 
             // InvoiceNumber is bounded for the unique indexes later migrations build on it.
@@ -340,7 +340,7 @@ IF OBJECT_ID(N'dbo.ParkedBillItems', N'U') IS NULL
         ProductVariantId int NULL CONSTRAINT FK_ParkedBillItems_ProductVariants_ProductVariantId REFERENCES dbo.ProductVariants(Id),
         Quantity int NOT NULL,
         UnitPrice decimal(18,2) NOT NULL,
-        ParkedBillId uniqueidentifier NULL CONSTRAINT FK_ParkedBillItems_ParkedBills_ParkedBillId REFERENCES dbo.ParkedBills(Id) ON DELETE CASCADE
+        ParkedBillId uniqueidentifier NOT NULL CONSTRAINT FK_ParkedBillItems_ParkedBills_ParkedBillId REFERENCES dbo.ParkedBills(Id) ON DELETE CASCADE
     );
 IF OBJECT_ID(N'dbo.TableOrders', N'U') IS NULL
     CREATE TABLE dbo.TableOrders
@@ -367,7 +367,7 @@ IF OBJECT_ID(N'dbo.TableOrderItems', N'U') IS NULL
         ProductVariantId int NULL CONSTRAINT FK_TableOrderItems_ProductVariants_ProductVariantId REFERENCES dbo.ProductVariants(Id),
         Quantity int NOT NULL,
         UnitPrice decimal(18,2) NOT NULL,
-        TableOrderId int NULL CONSTRAINT FK_TableOrderItems_TableOrders_TableOrderId REFERENCES dbo.TableOrders(Id) ON DELETE CASCADE
+        TableOrderId int NOT NULL CONSTRAINT FK_TableOrderItems_TableOrders_TableOrderId REFERENCES dbo.TableOrders(Id) ON DELETE CASCADE
     );");
 
             // StockMovements.ProductVariantId is added by AddGoodsReceiptNotes.

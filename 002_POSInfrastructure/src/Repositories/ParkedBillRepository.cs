@@ -51,6 +51,7 @@ public class ParkedBillRepository : IParkedBillRepository
     public Task<ParkedBill?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
         return ScopedParkedBills()
+            .Include(x => x.Customer)
             .Include(x => x.Items)
                 .ThenInclude(x => x.Product)
             .Include(x => x.Items)

@@ -45,7 +45,8 @@ public class StockMovementRepository : IStockMovementRepository
     public Task<List<StockMovement>> GetAgeingActivityAsync(CancellationToken cancellationToken = default)
     {
         return ScopedMovements()
-            .Where(x => x.MovementType == Shared.Enums.StockMovementType.SaleOut || x.ReferenceType == Shared.Enums.ReferenceType.CustomerInvoice)
+            .Where(x => x.MovementType == Shared.Enums.StockMovementType.SaleOut || x.ReferenceType == Shared.Enums.ReferenceType.CustomerInvoice
+                || x.MovementType == Shared.Enums.StockMovementType.StockIn)
             .OrderByDescending(x => x.CreatedAt)
             .ToListAsync(cancellationToken);
     }

@@ -238,6 +238,7 @@ public class TableOrderRepository : ITableOrderRepository
             .ExecuteUpdateAsync(setters => setters
                 .SetProperty(order => order.ExternalOrderStatus, _ => "Rejected")
                 .SetProperty(order => order.RejectedAt, _ => rejectedAt)
+                .SetProperty(order => order.ClosedAt, _ => rejectedAt)
                 .SetProperty(order => order.UpdatedAt, _ => rejectedAt),
                 cancellationToken);
         return affectedRows == 1;
