@@ -76,6 +76,10 @@ public class CategoryService : ICategoryService
         {
             category = await _repository.GetByIdAsync(request.Id, cancellationToken)
                 ?? throw new BusinessRuleException("Category not found.");
+            if (category.ClientTenantId is not null && category.ClientTenantId != tenantId)
+            {
+                throw new BusinessRuleException("Category client and outlet do not match.");
+            }
         }
 
         // The Id check stops a new category, whose Id is still 0, from being rejected when
