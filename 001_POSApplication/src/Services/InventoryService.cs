@@ -485,11 +485,11 @@ public class InventoryService : IInventoryService
 
     private static Dictionary<string, DateTime?> LatestExpiryLookup(IEnumerable<GoodsReceiptNoteLine> lines)
     {
-        // Despite the "latest" in the name, this keeps the earliest expiry date among receipt
-        // lines for each item. Lines with no expiry are ignored, so such items have no entry.
+        // This keeps the latest expiry date among receipt lines for each item. Lines with no
+        // expiry are ignored, so such items have no entry.
         return lines.Where(line => line.ExpiryDate.HasValue)
             .GroupBy(line => ReorderItemKey(line.ProductId, line.ProductVariantId))
-            .ToDictionary(group => group.Key, group => group.Min(line => line.ExpiryDate));
+            .ToDictionary(group => group.Key, group => group.Max(line => line.ExpiryDate));
     }
 
     /// <summary>
