@@ -154,8 +154,6 @@ public class ProductService : IProductService
                 ClientTenantId = tenantId,
                 CreatedAt = DateTime.UtcNow
             };
-
-            await _repository.AddAsync(product, cancellationToken);
         }
         else
         {
@@ -244,10 +242,14 @@ public class ProductService : IProductService
         // variants may not reuse.
         await ApplyVariantsAsync(product, requestedVariants, cancellationToken);
 
-        // Only an existing product needs Update, because a new one was passed to AddAsync above.
+        // A new product is added only after every check has passed. An existing product needs Update.
         if (request.Id != 0)
         {
             _repository.Update(product);
+        }
+        else
+        {
+            await _repository.AddAsync(product, cancellationToken);
         }
 
         await _unitOfWork.SaveChangesAsync(cancellationToken);
@@ -602,17 +604,18 @@ public class ProductService : IProductService
         var resolvedBarcode = barcode?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(resolvedBarcode))
         {
+            var skippedBarcodes = new HashSet<string>(usedBarcodes, StringComparer.OrdinalIgnoreCase);
             do
             {
                 // Every call starts from the same last generated barcode, because nothing is saved
                 // between calls within one product. Candidates already taken in this product are
                 // skipped. For example, if the last barcode is "000000041" and "000000042" is used
                 // here, the result is "000000043".
-                resolvedBarcode = await GenerateNextBarcodeAsync(clientTenantId, cancellationToken, usedBarcodes);
+                resolvedBarcode = await GenerateNextBarcodeAsync(clientTenantId, cancellationToken, skippedBarcodes);
             }
             // The loop repeats until the candidate is unused both in this product and in the
             // repository.
-            while (usedBarcodes.Contains(resolvedBarcode)
+            while (!skippedBarcodes.Add(resolvedBarcode)
                 || await _repository.BarcodeExistsAsync(resolvedBarcode, clientTenantId, productId, cancellationToken));
         }
 
