@@ -113,6 +113,10 @@ namespace POS.Application.Services
       if (shift == null)
         return null;
 
+      var shiftOutlet = shift.Outlet ?? await _repository.GetOutletAsync(shift.OutletId, cancellationToken);
+      if (!_currentUser.IsSuperAdmin && (shiftOutlet == null || !CanAccessOutlet(shiftOutlet)))
+        return null;
+
       if (!_currentUser.IsSuperAdmin && !IsOwnerAdmin() && !CanSuperviseEmployeeShifts() && !OwnsShift(shift))
         return null;
 
@@ -691,11 +695,14 @@ namespace POS.Application.Services
     private static DateTime BuildExpectedCloseDate(DateTime openedLocal, TimeSpan startTime, TimeSpan endTime, bool allowOvernightShift)
     {
       var shiftDate = openedLocal.Date;
-      // An overnight window always closes on the day after the shift opened. Opened 22:15 on the
-      // 3rd with a 22:00-06:00 window gives a close time of 06:00 on the 4th.
+      // An overnight window closes on the day after the shift opened, unless it was opened after
+      // midnight before the end time. Opened 22:15 on the 3rd with a 22:00-06:00 window gives a
+      // close time of 06:00 on the 4th.
       if (allowOvernightShift && endTime <= startTime)
       {
-        return shiftDate.AddDays(1).Add(endTime);
+        return openedLocal.TimeOfDay <= endTime
+            ? shiftDate.Add(endTime)
+            : shiftDate.AddDays(1).Add(endTime);
       }
 
       // A shift opened after the end time, for example through a manual override at 20:00 against
