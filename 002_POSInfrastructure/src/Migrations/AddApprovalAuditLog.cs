@@ -207,6 +207,8 @@ END
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            // The version Up wrote logs to the table dropped below, so the earlier one comes back.
+            migrationBuilder.Sql(AddApprovalPinValidation.ValidateApprovalPinProcedure);
             migrationBuilder.Sql("DROP PROCEDURE IF EXISTS dbo.usp_OwnerAdmin_GetApprovalAuditLogs;");
             migrationBuilder.Sql("DROP TABLE IF EXISTS dbo.ApprovalAuditLogs;");
         }

@@ -10,9 +10,7 @@ namespace POS.Infrastructure.Migrations
     [Migration("20260430103000_AddApprovalPinValidation")]
     public class AddApprovalPinValidation : Migration
     {
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            migrationBuilder.Sql(@"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_ValidateApprovalPin
+        internal const string ValidateApprovalPinProcedure = @"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_ValidateApprovalPin
     @ActionCode nvarchar(80),
     @Pin nvarchar(12),
     @OutletId int
@@ -89,7 +87,11 @@ BEGIN
         DECLARE @ErrorState int = ERROR_STATE();
         RAISERROR(@ErrorMessage, @ErrorSeverity, @ErrorState);
     END CATCH
-END");
+END";
+
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql(ValidateApprovalPinProcedure);
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
