@@ -68,6 +68,11 @@ BEGIN
             BEGIN
                 THROW 51012, 'This Owner Admin username is already linked to another client. Use a different username or edit that client instead.', 1;
             END
+
+            IF EXISTS (SELECT 1 FROM dbo.AuthUsers WHERE Id = @OwnerAuthUserId AND (ISNULL(RoleCode, '') <> 'OWNER' OR ClientTenantId <> @ClientId))
+            BEGIN
+                THROW 51012, 'This username belongs to an existing account that cannot be used as this client''s Owner Admin. Use a different username.', 1;
+            END
         END
 
         IF @ClientId = 0
