@@ -255,7 +255,7 @@ BEGIN
             WHERE OutletId = @OutletId;
         END
 
-        SET @GeneratedNumber = CONCAT(@Prefix, '-', RIGHT(REPLICATE('0', @Padding) + CONVERT(NVARCHAR(20), @NextNumber), @Padding));
+        SET @GeneratedNumber = CONCAT(@Prefix, '-', REPLICATE('0', @Padding - LEN(CONVERT(NVARCHAR(20), @NextNumber))), CONVERT(NVARCHAR(20), @NextNumber));
 
         COMMIT TRANSACTION;
 
