@@ -415,6 +415,17 @@ BEGIN
             THROW 51022, 'This Owner Admin username is already linked to another client. Use a different username or edit that client instead.', 1;
         END
 
+        IF @OwnerAuthUserId IS NOT NULL
+           AND EXISTS (
+               SELECT 1
+               FROM dbo.AuthUsers
+               WHERE Id = @OwnerAuthUserId
+                 AND (ISNULL(RoleCode, '') <> 'OWNER'
+                      OR (ClientTenantId IS NOT NULL AND ClientTenantId <> @ClientId)))
+        BEGIN
+            THROW 51022, 'This username belongs to an existing account that cannot be used as this client''s Owner Admin. Use a different username.', 1;
+        END
+
         IF @ClientId = 0
         BEGIN
             INSERT INTO dbo.ClientTenants (Code, Name, ContactName, ContactPhone, ContactEmail, Country, City, State, IsActive)
@@ -476,6 +487,12 @@ BEGIN
                 UpdatedAt = SYSUTCDATETIME()
             WHERE Id = @OwnerAuthUserId;
         END
+
+        UPDATE dbo.AuthUsers
+        SET IsActive = 0,
+            UpdatedAt = SYSUTCDATETIME()
+        WHERE Id IN (SELECT OwnerAuthUserId FROM dbo.ClientTenants WHERE Id = @ClientId AND OwnerAuthUserId IS NOT NULL)
+          AND Id <> @OwnerAuthUserId;
 
         UPDATE dbo.ClientTenants
         SET OwnerAuthUserId = @OwnerAuthUserId,
