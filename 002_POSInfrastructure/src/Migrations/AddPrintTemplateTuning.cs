@@ -181,7 +181,8 @@ BEGIN
 
         SELECT{PrintRouteSelectColumns}        FROM dbo.PrintRoutes pr
         LEFT JOIN dbo.Outlets o ON o.Id = pr.OutletId
-        WHERE pr.Id = @Id;
+        WHERE pr.Id = @Id
+          AND (@ClientTenantId IS NULL OR pr.ClientTenantId = @ClientTenantId);
 
         COMMIT TRANSACTION;
     END TRY
