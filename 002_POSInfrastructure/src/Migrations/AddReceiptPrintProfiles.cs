@@ -275,7 +275,8 @@ BEGIN
                pr.IsActive
         FROM dbo.PrintRoutes pr
         LEFT JOIN dbo.Outlets o ON o.Id = pr.OutletId
-        WHERE pr.Id = @Id;
+        WHERE pr.Id = @Id
+          AND (@ClientTenantId IS NULL OR pr.ClientTenantId = @ClientTenantId);
 
         COMMIT TRANSACTION;
     END TRY
