@@ -38,7 +38,8 @@ namespace POS.Infrastructure.Migrations
 
                     IF @AuthUserId IS NULL
                     BEGIN
-                        SELECT TOP (1) @StaffUserId = su.Id
+                        DECLARE @StaffMatchCount int = 0;
+                        SELECT @StaffMatchCount = COUNT(*), @StaffUserId = MIN(su.Id)
                         FROM dbo.StaffUsers su
                         WHERE su.IsActive = 1
                           AND (LOWER(su.UserName) = @CleanUserName OR LOWER(su.PhoneNumber) = @CleanUserName OR LOWER(su.Email) = @CleanUserName)
@@ -46,6 +47,9 @@ namespace POS.Infrastructure.Migrations
                                 su.PinHash = HASHBYTES('SHA2_256', CONVERT(varbinary(max), @CleanSecret))
                              OR su.PasswordHash = HASHBYTES('SHA2_256', CONVERT(varbinary(max), @CleanSecret))
                           );
+
+                        IF @StaffMatchCount > 1
+                            SET @StaffUserId = NULL;
                     END
 
                     IF @AuthUserId IS NULL AND @StaffUserId IS NULL
