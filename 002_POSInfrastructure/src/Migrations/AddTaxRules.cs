@@ -112,6 +112,9 @@ BEGIN
         IF NULLIF(LTRIM(RTRIM(@Name)), N'') IS NULL
             THROW 51020, 'Tax rule name is required.', 1;
 
+        IF @ClientTenantId IS NULL AND @Id > 0
+            SELECT @ClientTenantId = ClientTenantId FROM dbo.TaxRules WHERE Id = @Id;
+
         IF EXISTS (
             SELECT 1
             FROM dbo.TaxRules
