@@ -176,7 +176,7 @@ BEGIN
 
             WHILE @Index <= @TableCount
             BEGIN
-                DECLARE @GeneratedCode nvarchar(20) = CONCAT(@Section, '-', @NextNumber);
+                DECLARE @GeneratedCode nvarchar(max) = CONCAT(@Section, '-', @NextNumber);
                 WHILE EXISTS (SELECT 1 FROM dbo.DiningTables WHERE Code = @GeneratedCode)
                 BEGIN
                     SET @NextNumber += 1;
@@ -792,7 +792,9 @@ BEGIN
             (SELECT COUNT(*) FROM dbo.DiningTables dt INNER JOIN dbo.Outlets o ON o.Id = dt.OutletId WHERE dt.Status IN (1,2,3) AND (@ClientTenantId IS NULL OR o.ClientTenantId = @ClientTenantId)) AS RunningTables,
             ISNULL(SUM(i.Tax), 0) AS Taxes,
             ISNULL(SUM(i.Discount), 0) AS Discounts
-        FROM dbo.Invoices i;
+        FROM dbo.Invoices i
+        WHERE @ClientTenantId IS NULL
+           OR EXISTS (SELECT 1 FROM dbo.Outlets o WHERE o.Id = i.OutletId AND o.ClientTenantId = @ClientTenantId);
 
         COMMIT TRANSACTION;
     END TRY
