@@ -196,7 +196,7 @@ BEGIN
         IF EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK, HOLDLOCK) WHERE OutletId = @OutletId AND Id <> ISNULL(NULLIF(@Id, 0), -1))
             SELECT @Id = Id FROM dbo.InvoiceSeriesSettings WHERE OutletId = @OutletId;
 
-        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id)
+        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id AND (@ClientTenantId IS NULL OR ClientTenantId = @ClientTenantId))
         BEGIN
             UPDATE dbo.InvoiceSeriesSettings
             SET OutletId = @OutletId,
@@ -324,7 +324,7 @@ BEGIN
                 THROW 51003, 'Active KOT series settings were not found for this outlet.', 1;
 
             SET @CurrentResetKey = CASE @ResetFrequency WHEN 'Daily' THEN CONVERT(nvarchar(8), @Today, 112) WHEN 'Monthly' THEN CONVERT(nvarchar(6), @Today, 112) WHEN 'Yearly' THEN CONVERT(nvarchar(4), YEAR(@Today)) ELSE NULL END;
-            IF @CurrentResetKey IS NOT NULL AND (@StoredResetKey IS NULL OR @StoredResetKey <> @CurrentResetKey)
+            IF @CurrentResetKey IS NOT NULL AND (@StoredResetKey IS NOT NULL AND @StoredResetKey <> @CurrentResetKey)
                 SET @NextNumber = 1;
 
             SET @Digits = CONVERT(NVARCHAR(20), @NextNumber);
@@ -347,7 +347,7 @@ BEGIN
                 THROW 51004, 'Active invoice series settings were not found for this outlet.', 1;
 
             SET @CurrentResetKey = CASE @ResetFrequency WHEN 'Daily' THEN CONVERT(nvarchar(8), @Today, 112) WHEN 'Monthly' THEN CONVERT(nvarchar(6), @Today, 112) WHEN 'Yearly' THEN CONVERT(nvarchar(4), YEAR(@Today)) ELSE NULL END;
-            IF @CurrentResetKey IS NOT NULL AND (@StoredResetKey IS NULL OR @StoredResetKey <> @CurrentResetKey)
+            IF @CurrentResetKey IS NOT NULL AND (@StoredResetKey IS NOT NULL AND @StoredResetKey <> @CurrentResetKey)
                 SET @NextNumber = 1;
 
             SET @Digits = CONVERT(NVARCHAR(20), @NextNumber);
