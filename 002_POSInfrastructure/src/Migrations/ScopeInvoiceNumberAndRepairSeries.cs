@@ -47,38 +47,50 @@ BEGIN
             THROW 51005, 'Active invoice and KOT series settings were not found for this outlet.', 1;
 
         DECLARE @Prefix NVARCHAR(12), @NextNumber BIGINT, @Padding INT,
-                @Digits NVARCHAR(20), @GeneratedNumber NVARCHAR(40);
+                @Digits NVARCHAR(20), @GeneratedNumber NVARCHAR(40),
+                @DateToken NVARCHAR(50), @ResetFrequency NVARCHAR(50), @LastResetKey NVARCHAR(50),
+                @DatePart NVARCHAR(8), @ResetKey NVARCHAR(12);
+        DECLARE @Today DATE=CONVERT(DATE,SYSDATETIME());
+        DECLARE @Date112 NVARCHAR(8)=CONVERT(NVARCHAR(8),@Today,112);
 
         IF UPPER(@SeriesType)=N'KOT'
         BEGIN
-            SELECT @Prefix=KotPrefix,@NextNumber=NextKotNumber,@Padding=KotPadding
+            SELECT @Prefix=KotPrefix,@NextNumber=NextKotNumber,@Padding=KotPadding,
+                   @DateToken=KotDateToken,@ResetFrequency=ResetFrequency,@LastResetKey=LastKotResetKey
             FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK,HOLDLOCK,ROWLOCK)
             WHERE OutletId=@OutletId AND IsActive=1;
             IF @NextNumber IS NULL THROW 51003, 'Active KOT series settings were not found for this outlet.', 1;
+            SET @ResetKey=CASE @ResetFrequency WHEN N'Daily' THEN @Date112 WHEN N'Monthly' THEN LEFT(@Date112,6) WHEN N'Yearly' THEN LEFT(@Date112,4) END;
+            IF @ResetKey IS NOT NULL AND ISNULL(@LastResetKey,@ResetKey)<>@ResetKey SET @NextNumber=1;
+            SET @DatePart=CASE @DateToken WHEN N'yyyyMMdd' THEN @Date112 WHEN N'yyMMdd' THEN RIGHT(@Date112,6) WHEN N'yyyyMM' THEN LEFT(@Date112,6) WHEN N'yyMM' THEN SUBSTRING(@Date112,3,4) WHEN N'yyyy' THEN LEFT(@Date112,4) WHEN N'yy' THEN SUBSTRING(@Date112,3,2) WHEN N'MMdd' THEN RIGHT(@Date112,4) WHEN N'dd' THEN RIGHT(@Date112,2) ELSE N'' END;
             SET @Digits=CONVERT(NVARCHAR(20),@NextNumber);
             IF LEN(@Digits)>@Padding THROW 51007, 'KOT number exceeded the configured padding for this outlet.', 1;
-            SET @GeneratedNumber=CONCAT(@Prefix,N'-',RIGHT(REPLICATE(N'0',@Padding)+@Digits,@Padding));
-            UPDATE dbo.InvoiceSeriesSettings SET NextKotNumber=@NextNumber+1,UpdatedAt=SYSUTCDATETIME()
+            SET @GeneratedNumber=CONCAT(@Prefix,CASE WHEN @DatePart=N'' THEN N'' ELSE CONCAT(N'-',@DatePart) END,N'-',RIGHT(REPLICATE(N'0',@Padding)+@Digits,@Padding));
+            UPDATE dbo.InvoiceSeriesSettings SET NextKotNumber=@NextNumber+1,LastKotResetKey=ISNULL(@ResetKey,LastKotResetKey),UpdatedAt=SYSUTCDATETIME()
             WHERE OutletId=@OutletId AND IsActive=1;
         END
         ELSE IF UPPER(@SeriesType)=N'INVOICE'
         BEGIN
-            SELECT @Prefix=InvoicePrefix,@NextNumber=NextInvoiceNumber,@Padding=InvoicePadding
+            SELECT @Prefix=InvoicePrefix,@NextNumber=NextInvoiceNumber,@Padding=InvoicePadding,
+                   @DateToken=InvoiceDateToken,@ResetFrequency=ResetFrequency,@LastResetKey=LastInvoiceResetKey
             FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK,HOLDLOCK,ROWLOCK)
             WHERE OutletId=@OutletId AND IsActive=1;
             IF @NextNumber IS NULL THROW 51004, 'Active invoice series settings were not found for this outlet.', 1;
+            SET @ResetKey=CASE @ResetFrequency WHEN N'Daily' THEN @Date112 WHEN N'Monthly' THEN LEFT(@Date112,6) WHEN N'Yearly' THEN LEFT(@Date112,4) END;
+            IF @ResetKey IS NOT NULL AND ISNULL(@LastResetKey,@ResetKey)<>@ResetKey SET @NextNumber=1;
+            SET @DatePart=CASE @DateToken WHEN N'yyyyMMdd' THEN @Date112 WHEN N'yyMMdd' THEN RIGHT(@Date112,6) WHEN N'yyyyMM' THEN LEFT(@Date112,6) WHEN N'yyMM' THEN SUBSTRING(@Date112,3,4) WHEN N'yyyy' THEN LEFT(@Date112,4) WHEN N'yy' THEN SUBSTRING(@Date112,3,2) WHEN N'MMdd' THEN RIGHT(@Date112,4) WHEN N'dd' THEN RIGHT(@Date112,2) ELSE N'' END;
 
             WHILE 1=1
             BEGIN
                 SET @Digits=CONVERT(NVARCHAR(20),@NextNumber);
                 IF LEN(@Digits)>@Padding THROW 51007, 'Invoice number exceeded the configured padding for this outlet.', 1;
-                SET @GeneratedNumber=CONCAT(@Prefix,N'-',RIGHT(REPLICATE(N'0',@Padding)+@Digits,@Padding));
+                SET @GeneratedNumber=CONCAT(@Prefix,CASE WHEN @DatePart=N'' THEN N'' ELSE CONCAT(N'-',@DatePart) END,N'-',RIGHT(REPLICATE(N'0',@Padding)+@Digits,@Padding));
                 IF NOT EXISTS (SELECT 1 FROM dbo.Invoices WITH (UPDLOCK,HOLDLOCK) WHERE OutletId=@OutletId AND InvoiceNumber=@GeneratedNumber)
                     BREAK;
                 SET @NextNumber=@NextNumber+1;
             END
 
-            UPDATE dbo.InvoiceSeriesSettings SET NextInvoiceNumber=@NextNumber+1,UpdatedAt=SYSUTCDATETIME()
+            UPDATE dbo.InvoiceSeriesSettings SET NextInvoiceNumber=@NextNumber+1,LastInvoiceResetKey=ISNULL(@ResetKey,LastInvoiceResetKey),UpdatedAt=SYSUTCDATETIME()
             WHERE OutletId=@OutletId AND IsActive=1;
         END
         ELSE THROW 51006, 'Unsupported series type.', 1;
