@@ -111,6 +111,11 @@ WHERE su.Id = @StaffUserId
                     await _dbContext.Database.OpenConnectionAsync(cancellationToken);
                 }
 
+                if (_dbContext.Database.CurrentTransaction != null)
+                {
+                    command.Transaction = _dbContext.Database.CurrentTransaction.GetDbTransaction();
+                }
+
                 await using var reader = await command.ExecuteReaderAsync(cancellationToken);
                 if (!await reader.ReadAsync(cancellationToken))
                 {
