@@ -164,6 +164,12 @@ public sealed class CatalogueTests : IDisposable
         Assert.Equal("000000042", lemon.Barcode);
         await Fails<BusinessRuleException>(() => SaveProduct(owner, new() { Name = "Lime", Barcode = "000000042", CategoryId = juices.Id }),
             "Barcode 000000042 already exists.");
+        // A next number that another product holds as its universal barcode is skipped; the
+        // token ends the call should the search for a free number never finish.
+        await SaveProduct(owner, new() { Name = "Peach", Barcode = "PEACH", UniversalBarcode = "000000043", CategoryId = juices.Id });
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var guava = await _shop.As<IProductService, ProductDto>(owner, service => service.SaveAsync(new() { Name = "Guava", CategoryId = juices.Id }, limit.Token));
+        Assert.Equal("000000044", guava.Barcode);
         await Fails<BusinessRuleException>(() => SaveProduct(owner, new()
         {
             Name = "Mint", Barcode = "MINT", CategoryId = juices.Id,
@@ -213,17 +219,21 @@ public sealed class CatalogueTests : IDisposable
                 new() { RowNumber = 3, Name = "Cola", CategoryPath = "Cold", Variants = "Small:30:50, Large:40:80", IsActive = true },
                 new() { RowNumber = 4, Name = "Bun", CategoryPath = "Beverages", SellingPrice = 15 },
                 new() { RowNumber = 5, Name = " ", CategoryPath = "Bakery" },
-                new() { RowNumber = 6, Name = "Muffin", CategoryPath = "Bakery", Variants = "Small:abc" }
+                new() { RowNumber = 6, Name = "Muffin", CategoryPath = "Bakery", Variants = "Small:abc" },
+                new() { RowNumber = 7, Name = "Scone", CategoryPath = "Bakery", UniversalBarcode = "000000001" },
+                new() { RowNumber = 8, Name = "Rusk", CategoryPath = "Bakery", SellingPrice = 10 }
             ]
         };
 
         var result = await _shop.As<IProductService, ProductBulkImportResultDto>(Owner(1, outlet.Id), service => service.BulkImportAsync(request));
 
-        Assert.Equal((5, 2, 3), (result.TotalRows, result.CreatedCount, result.FailedCount));
+        Assert.Equal((7, 3, 4), (result.TotalRows, result.CreatedCount, result.FailedCount));
         Assert.Equal(
             ["Created", "Created", "Category 'Beverages' was not found for the selected outlet.", "Product name is required.",
-                "Variant 'Small:abc' has an invalid selling price."],
+                "Variant 'Small:abc' has an invalid selling price.", "Barcode 000000001 already exists.", "Created"],
             result.Rows.Select(row => row.Message));
+        // The failed row leaves nothing behind for the next row's save.
+        Assert.False(_shop.Read(db => db.Products.Any(product => product.Name == "Scone")));
         var tea = result.Rows[0].Product!;
         Assert.Equal(("Hot", "000000001", 50), (tea.CategoryName, tea.Barcode, tea.StockQuantity));
         var cola = result.Rows[1].Product!;
