@@ -95,6 +95,7 @@ public sealed class ShiftTests : IDisposable
             "You cannot close CASHIER 7's shift. Owner Admin may close any employee shift. A Manager needs the 'Close another employee's shift' permission, access to this outlet, and manager recovery enabled in the outlet shift policy.");
         Assert.Null(await ById(colleague, shift.Id));
         Assert.Null(await ById(other, shift.Id));
+        Assert.Null(await ById(Staff(1, 9, "MANAGER"), shift.Id));
         Assert.Empty(await History(colleague));
         Assert.Equal([shift.Id], (await History(cashier)).Select(item => item.Id));
         Assert.Equal(2, (await History(_owner)).Count);
