@@ -105,7 +105,11 @@ public sealed class CouponTests : IDisposable
     [Fact]
     public async Task Another_tenants_coupons_are_neither_listed_nor_quoted_and_their_codes_are_free()
     {
-        await Admin(2).SaveDiscountCouponAsync(Coupon("WELCOME", "Amount", 75, c => c.OutletId = 3));
+        var welcome = await Admin(2).SaveDiscountCouponAsync(Coupon("WELCOME", "Amount", 75, c => c.OutletId = 3));
+        // A super admin's edit leaves the coupon with its tenant.
+        using (var platform = _fixture.CreateScope(SuperAdmin()))
+            await platform.Get<IOwnerAdminService>().SaveDiscountCouponAsync(Coupon("WELCOME", "Amount", 80, c => { c.Id = welcome.Id; c.OutletId = 3; }));
+        Assert.Equal(80m, Assert.Single(await Admin(2).GetDiscountCouponsAsync()).Value);
         var admin = Admin(1);
 
         Assert.Empty(await admin.GetDiscountCouponsAsync());
