@@ -66,11 +66,23 @@ public sealed class StockTests : IDisposable
         Movement(_rice, StockMovementType.SaleOut, 3, 5, ReferenceType.CustomerInvoice);
         _shop.Add(new InventoryAuditLog { ClientTenantId = 1, ProductId = _rice.Id, Action = "GST mapping", CreatedAt = DateTime.UtcNow });
         _shop.Add(new InventoryAuditLog { ClientTenantId = 2, ProductId = _salt.Id, Action = "Availability", CreatedAt = DateTime.UtcNow });
+        var supplier = _shop.Add(new Supplier { ClientTenantId = 1, Name = "Agro", IsActive = true });
+        _shop.Add(new GoodsReceiptNote
+        {
+            ClientTenantId = 1, OutletId = _outlet.Id, SupplierId = supplier.Id, GrnNumber = "GRN-000001", Status = "Completed", GrnDate = DateTime.UtcNow.Date,
+            Lines =
+            [
+                new() { ProductId = _salt.Id, QuantityReceived = 5, ExpiryDate = DateTime.UtcNow.AddDays(-30) },
+                new() { ProductId = _salt.Id, QuantityReceived = 5, ExpiryDate = DateTime.UtcNow.AddDays(90) }
+            ]
+        });
 
         var overview = await _shop.As<IInventoryService, InventoryOverviewDto>(_owner, service => service.GetOverviewAsync());
         Assert.Equal(["Bag", "Rice", "Salt", "Shirt - M", "Shirt - S"], overview.Products.Select(item => item.DisplayName).Order());
         Assert.Equal((4, 2), (overview.TotalTrackedProducts, overview.LowStockCount));
         Assert.Equal("SaleOut 3", Assert.Single(overview.RecentMovements).Reason);
+        // A fresh batch received after an expired one leaves the item unexpired.
+        Assert.False(overview.Products.Single(item => item.DisplayName == "Salt").IsExpired);
 
         var valuation = await _shop.As<IInventoryService, InventoryValuationDto>(_owner, service => service.GetValuationAsync());
         Assert.Equal((4, 25, 400m, 600m, 200m),
