@@ -15,7 +15,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     /// </summary>
     public async Task<ClientTenantDto> SaveClientAsync(ClientTenantUpsertDto request, CancellationToken cancellationToken = default)
     {
-        if (!ams.IsSuperAdmin) throw new UnauthorizedAccessException("Only Super Admin can manage clients.");
+        if (!currentUserService.IsSuperAdmin) throw new UnauthorizedAccessException("Only Super Admin can manage clients.");
         var rows = await ReadRowsAsync("dbo.usp_SuperAdmin_UpsertClient", CommandType.StoredProcedure, ReadClient, cancellationToken,
             ("@Id", request.Id), ("@Code", request.Code), ("@Name", request.Name), ("@ContactName", request.ContactName),
             ("@ContactPhone", request.ContactPhone), ("@ContactEmail", request.ContactEmail), ("@Country", request.Country),
@@ -51,7 +51,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     /// </summary>
     public async Task<PlatformFleetDashboardDto> GetPlatformFleetAsync(CancellationToken cancellationToken = default)
     {
-        if (!ams.IsSuperAdmin) throw new UnauthorizedAccessException("Only Super Admin can view the platform fleet.");
+        if (!currentUserService.IsSuperAdmin) throw new UnauthorizedAccessException("Only Super Admin can view the platform fleet.");
         // The operational flag comes from a later hub migration; without it no hub counts as ready.
         var operationalSql = await HasOutletHubRegistrationColumnAsync("OperationalDataReady", cancellationToken) ? "OperationalDataReady=1" : "1=0";
         var rows = await ReadRowsAsync($"""
@@ -131,7 +131,7 @@ ORDER BY p.DisplayOrder,p.Name;
     /// </summary>
     public async Task<ClientTaxProfileDto?> GetClientTaxProfileAsync(int? clientTenantId = null, CancellationToken cancellationToken = default)
     {
-        var tenantId = ams.IsSuperAdmin ? clientTenantId : ams.ClientTenantId;
+        var tenantId = currentUserService.IsSuperAdmin ? clientTenantId : currentUserService.ClientTenantId;
         if (tenantId is null or <= 0)
         {
             return null;
@@ -276,8 +276,8 @@ FROM dbo.ApprovalOtpRequests WHERE Id=@Id;
             ("@OutletId", request.OutletId), ("@OutletName", target.OutletName), ("@BillToken", request.BillToken.Trim()),
             ("@TableCode", request.TableCode.Trim()), ("@CustomerName", request.CustomerName.Trim()), ("@Amount", request.Amount),
             ("@Reason", request.Reason.Trim()), ("@OtpCode", RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6")),
-            ("@RecipientSummary", target.RecipientSummary), ("@RequestedByUserId", ams.UserId), ("@RequestedByStaffUserId", ams.StaffUserId),
-            ("@RequestedByName", ams.DisplayName ?? string.Empty));
+            ("@RecipientSummary", target.RecipientSummary), ("@RequestedByUserId", currentUserService.UserId), ("@RequestedByStaffUserId", currentUserService.StaffUserId),
+            ("@RequestedByName", currentUserService.DisplayName ?? string.Empty));
         return rows.First();
     }
 
@@ -334,7 +334,7 @@ WHERE q.ConsumedAt IS NULL AND q.ExpiresAt>SYSUTCDATETIME()
        SELECT 1 FROM dbo.StaffUsers su JOIN dbo.StaffUserOutlets suo ON suo.StaffUserId=su.Id AND suo.OutletId=q.OutletId
        WHERE su.Id=@StaffUserId AND su.IsActive=1 AND su.RoleId=q.ApproverRoleId))
 ORDER BY q.CreatedAt DESC;
-""", CommandType.Text, ReadApprovalOtpRequest, cancellationToken, ("@ClientTenantId", TenantScope), ("@StaffUserId", ams.StaffUserId));
+""", CommandType.Text, ReadApprovalOtpRequest, cancellationToken, ("@ClientTenantId", TenantScope), ("@StaffUserId", currentUserService.StaffUserId));
     }
 
     /// <summary>

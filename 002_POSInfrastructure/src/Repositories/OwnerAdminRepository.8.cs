@@ -16,8 +16,6 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     }
 
     // The partial files name the context and the caller in several ways; these join them.
-    private PosDbContext amr => _context;
     private PosDbContext dbContext => _context;
-    private ICurrentUserContext ams => _currentUser;
     private ICurrentUserContext currentUserService => _currentUser;
 }

@@ -16,7 +16,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
  /// selected by the business or included in its plan.
  /// </summary>
  public async Task<TenantSubscriptionDto> GetSubscriptionAsync(int? clientTenantId=null,CancellationToken cancellationToken=default)
- {int tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=amr.Database.GetDbConnection().CreateCommand();
+ {int tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=dbContext.Database.GetDbConnection().CreateCommand();
  command.CommandText="""
 SELECT TOP(1) s.Id,s.ClientTenantId,c.Code ClientCode,c.Name ClientName,s.PlanCode,
  COALESCE(p.Name,s.PlanCode,N'ZippiBill') PlanName,s.Status,s.BillingCycle,s.Amount,s.Currency,
@@ -40,7 +40,7 @@ ORDER BY CASE s.Status WHEN N'Active' THEN 1 WHEN N'GracePeriod' THEN 2 WHEN N'P
  await using var reader=await command.ExecuteReaderAsync(cancellationToken);if(!await reader.ReadAsync(cancellationToken))throw new BusinessRuleException("No subscription exists for this client.",null);
  // The first reader is disposed explicitly so the same connection can run the feature query.
  // Without it, a second active reader can fail on a connection that allows only one.
- var result=ReadSubscription(reader);await reader.DisposeAsync();await using var featureCommand=amr.Database.GetDbConnection().CreateCommand();
+ var result=ReadSubscription(reader);await reader.DisposeAsync();await using var featureCommand=dbContext.Database.GetDbConnection().CreateCommand();
  featureCommand.CommandText="""
 SELECT f.Code,f.Name,
  CAST(CASE WHEN tf.IsEnabled=1 THEN 1 ELSE 0 END AS bit) SelectedForBusiness,
@@ -62,7 +62,7 @@ ORDER BY f.IsCore DESC,f.Name;
 /// values.
 /// </summary>
 public async Task<List<SubscriptionEventDto>> GetSubscriptionEventsAsync(int? clientTenantId=null,CancellationToken cancellationToken=default)
-{int tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=amr.Database.GetDbConnection().CreateCommand();command.CommandText="""
+{int tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=dbContext.Database.GetDbConnection().CreateCommand();command.CommandText="""
 SELECT TOP(100) Id,ClientTenantId,TenantSubscriptionId,EventType,FromStatus,ToStatus,PlanCode,Reason,ActorName,CreatedAt
 FROM dbo.TenantSubscriptionEvents
 WHERE ClientTenantId=@ClientTenantId
@@ -76,7 +76,7 @@ ORDER BY CreatedAt DESC,Id DESC;
 /// Returns up to 30 alerts, unread ones first and newest first within each group.
 /// </summary>
 public async Task<List<SubscriptionAlertDto>> GetSubscriptionAlertsAsync(int? clientTenantId=null,CancellationToken cancellationToken=default)
-{int tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=amr.Database.GetDbConnection().CreateCommand();command.CommandText="""
+{int tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=dbContext.Database.GetDbConnection().CreateCommand();command.CommandText="""
 SELECT TOP(30) Id,ClientTenantId,AlertType,Severity,Title,Message,ActionLabel,CreatedAt,ReadAt
 FROM dbo.TenantSubscriptionAlerts
 WHERE ClientTenantId=@ClientTenantId
@@ -87,24 +87,24 @@ ORDER BY CASE WHEN ReadAt IS NULL THEN 0 ELSE 1 END,CreatedAt DESC,Id DESC;
  return result;
 }
 public async Task MarkSubscriptionAlertReadAsync(long alertId,CancellationToken cancellationToken=default)
-{await using var command=amr.Database.GetDbConnection().CreateCommand();command.CommandText=ams.IsSuperAdmin
+{await using var command=dbContext.Database.GetDbConnection().CreateCommand();command.CommandText=currentUserService.IsSuperAdmin
  ?"UPDATE dbo.TenantSubscriptionAlerts\nSET ReadAt=COALESCE(ReadAt,SYSUTCDATETIME())\nWHERE Id=@Id;"
  :"UPDATE dbo.TenantSubscriptionAlerts\nSET ReadAt=COALESCE(ReadAt,SYSUTCDATETIME())\nWHERE Id=@Id AND ClientTenantId=@ClientTenantId;";
  // A super admin may mark any alert. Other users only match alerts of their own tenant, so a
  // foreign or unknown id changes nothing and raises no error. COALESCE keeps the first read time
  // when an alert is marked again.
- Add(command,"@Id",alertId);if(!ams.IsSuperAdmin)Add(command,"@ClientTenantId",ResolveSubscriptionTenant(null));await EnsureOpenAsync(cancellationToken);await command.ExecuteNonQueryAsync(cancellationToken);
+ Add(command,"@Id",alertId);if(!currentUserService.IsSuperAdmin)Add(command,"@ClientTenantId",ResolveSubscriptionTenant(null));await EnsureOpenAsync(cancellationToken);await command.ExecuteNonQueryAsync(cancellationToken);
 }
 public async Task<TenantSubscriptionDto> ChangeSubscriptionAsync(SubscriptionChangeDto request,CancellationToken cancellationToken=default)
 {
- if(!ams.IsSuperAdmin)throw new UnauthorizedAccessException("Only Super Admin can change subscriptions.");await EnsureOpenAsync(cancellationToken);
+ if(!currentUserService.IsSuperAdmin)throw new UnauthorizedAccessException("Only Super Admin can change subscriptions.");await EnsureOpenAsync(cancellationToken);
  // Serializable isolation, together with the UPDLOCK/HOLDLOCK hints in the batch, keeps the
  // counted outlets, users, enabled features and the chosen subscription row fixed until commit. A
  // concurrent insert therefore cannot slip in between the limit check and the write.
- await using var transaction=await amr.Database.BeginTransactionAsync(IsolationLevel.Serializable,cancellationToken);
+ await using var transaction=await dbContext.Database.BeginTransactionAsync(IsolationLevel.Serializable,cancellationToken);
  try
  {
-  await using var command=amr.Database.GetDbConnection().CreateCommand();command.Transaction=transaction.GetDbTransaction();
+  await using var command=dbContext.Database.GetDbConnection().CreateCommand();command.Transaction=transaction.GetDbTransaction();
   // A request limit left null falls back to the plan's limit. For example, MaxOutlets null with a
   // plan limit of 5 and 6 active outlets throws. Every THROW 51000 aborts the batch, and the catch
   // below rolls back, so nothing is written unless all checks pass. The event type is Created when
@@ -192,9 +192,9 @@ VALUES(@ClientTenantId,@SubscriptionId,
   // Text fields are trimmed, and null becomes an empty string, because the batch writes them as
   // they are.
   Add(command,"@Reason",request.Reason?.Trim()??string.Empty);Add(command,"@ExternalReference",request.ExternalReference?.Trim()??string.Empty);
-  Add(command,"@Notes",request.Notes?.Trim()??string.Empty);Add(command,"@ActorUserId",ams.UserId??(object)DBNull.Value);
+  Add(command,"@Notes",request.Notes?.Trim()??string.Empty);Add(command,"@ActorUserId",currentUserService.UserId??(object)DBNull.Value);
   // The event always records an actor name, using "Super Admin" when the display name is blank.
-  Add(command,"@ActorName",string.IsNullOrWhiteSpace(ams.DisplayName)?"Super Admin":ams.DisplayName);
+  Add(command,"@ActorName",string.IsNullOrWhiteSpace(currentUserService.DisplayName)?"Super Admin":currentUserService.DisplayName);
   await command.ExecuteNonQueryAsync(cancellationToken);await transaction.CommitAsync(cancellationToken);
  }
  catch{await transaction.RollbackAsync(cancellationToken);throw;}
@@ -207,7 +207,7 @@ VALUES(@ClientTenantId,@SubscriptionId,
 /// login's tenant is used. A null, zero or negative id is rejected.
 /// </summary>
 private int ResolveSubscriptionTenant(int? requestedTenantId)
-{var id=ams.IsSuperAdmin?requestedTenantId:ams.ClientTenantId;if(id is null or<=0)throw new BusinessRuleException(ams.IsSuperAdmin?"Choose a client to view its subscription.":"Your login is not linked to a tenant.",null);return id.Value;}
+{var id=currentUserService.IsSuperAdmin?requestedTenantId:currentUserService.ClientTenantId;if(id is null or<=0)throw new BusinessRuleException(currentUserService.IsSuperAdmin?"Choose a client to view its subscription.":"Your login is not linked to a tenant.",null);return id.Value;}
 /// <summary>
 /// The entitlement defaults are built from the row's stored limits, not from the request.
 /// </summary>
