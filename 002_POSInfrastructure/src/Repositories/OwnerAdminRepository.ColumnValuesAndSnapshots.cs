@@ -142,10 +142,10 @@ namespace POS.Infrastructure.Repositories
 
         private static readonly string[] CreditPolicyKeys =
         {
-            "CreditPolicy.RequireCustomerMobile",
-            "CreditPolicy.RequireApproval",
-            "CreditPolicy.RequireReason",
-            "CreditPolicy.MaxAmount"
+            CreditPolicyRequireCustomerMobileKey,
+            CreditPolicyRequireApprovalKey,
+            CreditPolicyRequireReasonKey,
+            CreditPolicyMaxAmountKey
         };
 
         /// <summary>
