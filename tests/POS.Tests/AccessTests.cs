@@ -8,7 +8,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 35 to 37: permissions and roles, staff users, and approvals.
+/// Permissions and roles, staff users, and approvals.
 /// </summary>
 public sealed class AccessTests : IDisposable
 {

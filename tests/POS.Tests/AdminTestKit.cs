@@ -7,7 +7,7 @@ using POS.Shared.Exceptions;
 namespace POS.Tests;
 
 /// <summary>
-/// Callers, seeding and a caller-aware double for the back-office tests (jobs 21 to 41).
+/// Callers, seeding and a caller-aware double for the back-office tests.
 /// </summary>
 public static class AdminTestKit
 {

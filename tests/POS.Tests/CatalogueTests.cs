@@ -6,7 +6,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 2 to 5: categories, customers, products and the product bulk import.
+/// Categories, customers, products and the product bulk import.
 /// </summary>
 public sealed class CatalogueTests : IDisposable
 {

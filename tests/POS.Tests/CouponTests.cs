@@ -8,7 +8,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Job 27. Coupons and their quote are EF LINQ, so they run for real on SQLite.
+/// Coupons and their quote are EF LINQ, so they run for real on SQLite.
 /// </summary>
 public sealed class CouponTests : IDisposable
 {

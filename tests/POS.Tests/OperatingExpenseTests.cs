@@ -8,7 +8,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Job 41. The expense repository is EF LINQ, so it runs for real on SQLite.
+/// The expense repository is EF LINQ, so it runs for real on SQLite.
 /// </summary>
 public sealed class OperatingExpenseTests : IDisposable
 {

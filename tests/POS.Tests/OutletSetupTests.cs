@@ -9,7 +9,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 21 to 24: outlets, locations, dining tables and menus.
+/// Outlets, locations, dining tables and menus.
 /// </summary>
 public sealed class OutletSetupTests : IDisposable
 {

@@ -10,7 +10,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 1 and 20: signing in and out with a session token, and the owner dashboard.
+/// Signing in and out with a session token, and the owner dashboard.
 /// </summary>
 public sealed class OwnerTests : IDisposable
 {

@@ -7,7 +7,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Job 9: parked bills are parked, edited, recalled, removed and listed per outlet.
+/// Parked bills are parked, edited, recalled, removed and listed per outlet.
 /// </summary>
 public sealed class ParkedBillTests : IDisposable
 {

@@ -8,7 +8,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 32 to 34: clients, their subscriptions and their tax profile.
+/// Clients, their subscriptions and their tax profile.
 /// </summary>
 public sealed class PlatformTests : IDisposable
 {

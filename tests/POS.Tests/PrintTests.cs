@@ -8,7 +8,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 31 and 38 to 40: print routes, print jobs, print bridges, retention and purge.
+/// Print routes, print jobs, print bridges, retention and purge.
 /// </summary>
 public sealed class PrintTests : IDisposable
 {

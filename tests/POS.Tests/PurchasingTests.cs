@@ -8,7 +8,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 13 to 16: suppliers, goods receipt notes, purchase returns and purchase orders.
+/// Suppliers, goods receipt notes, purchase returns and purchase orders.
 /// </summary>
 public sealed class PurchasingTests : IDisposable
 {

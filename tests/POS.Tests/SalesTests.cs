@@ -8,7 +8,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 6 to 8: the dashboard summary, billing sales and returns, and the sales and profit reports.
+/// The dashboard summary, billing sales and returns, and the sales and profit reports.
 /// </summary>
 public sealed class SalesTests : IDisposable
 {

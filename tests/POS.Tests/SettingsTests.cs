@@ -7,7 +7,7 @@ using static POS.Tests.AdminTestKit;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 25, 26 and 28 to 30. Currency and credit policy are EF LINQ over AppSettings and run for
+/// Currency and credit policy are EF LINQ over AppSettings and run for
 /// real on SQLite; invoice series, tax rules and receipt settings run procedures and use a double.
 /// </summary>
 public sealed class SettingsTests : IDisposable

@@ -8,7 +8,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Job 10: shifts are opened, billed into, closed with their cash count and read back.
+/// Shifts are opened, billed into, closed with their cash count and read back.
 /// </summary>
 public sealed class ShiftTests : IDisposable
 {

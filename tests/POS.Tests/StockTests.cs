@@ -8,7 +8,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 11 and 12: the inventory reports, and stock adjustments, tax mapping and availability.
+/// The inventory reports, and stock adjustments, tax mapping and availability.
 /// </summary>
 public sealed class StockTests : IDisposable
 {

@@ -8,7 +8,7 @@ using static POS.Tests.ShopData;
 namespace POS.Tests;
 
 /// <summary>
-/// Jobs 17 to 19: table orders with KOT tokens, the external (QR) order queue and the guest's
+/// Table orders with KOT tokens, the external (QR) order queue and the guest's
 /// digital menu.
 /// </summary>
 public sealed class TableOrderTests : IDisposable
