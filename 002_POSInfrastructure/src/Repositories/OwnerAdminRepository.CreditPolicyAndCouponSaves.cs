@@ -71,9 +71,9 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         // call fails rather than creating one.
         DiscountCoupon coupon = request.Id > 0 ? await TenantDiscountCoupons().FirstOrDefaultAsync(item => item.Id == request.Id, cancellationToken) ?? throw new BusinessRuleException("Coupon was not found.", null) : new DiscountCoupon { ClientTenantId = tenantId, CreatedAt = DateTime.UtcNow };
         if (request.Id <= 0) { dbContext.DiscountCoupons.Add(coupon); }
-        // The tenant is set on every save, except when a super admin edits an existing coupon,
-        // which keeps its tenant.
-        if (request.Id <= 0 || !currentUserService.IsSuperAdmin) { coupon.ClientTenantId = tenantId; }
+        // A new coupon already has its tenant. Other callers' saves set theirs again, while a super
+        // admin's edit keeps the coupon's own.
+        if (!currentUserService.IsSuperAdmin) { coupon.ClientTenantId = tenantId; }
         // The single OutletId is a fallback used only when the list is empty. Outlets [3, 7] are
         // stored as "3,7", with OutletId null; a single outlet [3] also sets OutletId to 3.
         List<int> outletIds = NormalizeOutletIds(request.OutletIds); if (!outletIds.Any() && request.OutletId.HasValue) { outletIds.Add(request.OutletId.Value); }
