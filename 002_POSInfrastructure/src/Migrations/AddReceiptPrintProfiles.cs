@@ -29,9 +29,9 @@ public class AddReceiptPrintProfiles : Migration
             nullable: false,
             defaultValue: "Thermal80");
 
-        // Every row is already Thermal80 from the column default, so this WHERE matches nothing
-        // right after the add and only reclassifies blank values. The CASE maps receipt, KOT,
-        // kitchen and cash drawer routes to Thermal80 and every other print type to A4.
+        // Every row is Thermal80 from the column default right after the add, so the WHERE takes
+        // those as well as blank values. The CASE maps receipt, KOT, kitchen and cash drawer
+        // routes to Thermal80 and every other print type to A4.
         migrationBuilder.Sql(@"
 UPDATE dbo.PrintRoutes
 SET PaperProfile =
@@ -39,7 +39,7 @@ SET PaperProfile =
         WHEN PrintType IN (N'Receipt', N'KOT', N'Kitchen', N'CashDrawer') THEN N'Thermal80'
         ELSE N'A4'
     END
-WHERE PaperProfile IS NULL OR LTRIM(RTRIM(PaperProfile)) = N'';");
+WHERE PaperProfile IS NULL OR LTRIM(RTRIM(PaperProfile)) IN (N'', N'Thermal80');");
 
         // Inserts the setting only when it is missing, so a value already saved is not overwritten
         // when the migration is rerun.
