@@ -46,19 +46,20 @@ IF NOT EXISTS (SELECT 1 FROM sys.foreign_keys WHERE name = N'FK_Invoices_Invoice
         }
 
         /// <summary>
-        /// The foreign key is dropped first, then the index, then the columns. SQL Server refuses
-        /// to drop a column that a constraint or index still uses.
+        /// The foreign key is dropped first, then the index, then the defaults and the columns. SQL
+        /// Server refuses to drop a column that a constraint or index still uses.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // The named defaults DF_Invoices_RefundAmount and DF_Invoices_RefundStatus are not
-            // dropped first, so dropping RefundStatus and RefundAmount fails while those
-            // constraints remain.
+            // The named defaults DF_Invoices_RefundAmount and DF_Invoices_RefundStatus go before
+            // their columns, since SQL Server refuses to drop a column a default is bound to.
             migrationBuilder.Sql(@"
 IF EXISTS (SELECT 1 FROM sys.foreign_keys WHERE name = N'FK_Invoices_Invoices_OriginalInvoiceId')
     ALTER TABLE dbo.Invoices DROP CONSTRAINT FK_Invoices_Invoices_OriginalInvoiceId;
 IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_Invoices_OriginalInvoiceId' AND object_id = OBJECT_ID(N'dbo.Invoices'))
     DROP INDEX IX_Invoices_OriginalInvoiceId ON dbo.Invoices;
+IF OBJECT_ID(N'dbo.DF_Invoices_RefundStatus', N'D') IS NOT NULL ALTER TABLE dbo.Invoices DROP CONSTRAINT DF_Invoices_RefundStatus;
+IF OBJECT_ID(N'dbo.DF_Invoices_RefundAmount', N'D') IS NOT NULL ALTER TABLE dbo.Invoices DROP CONSTRAINT DF_Invoices_RefundAmount;
 IF COL_LENGTH('dbo.Invoices', 'RefundStatus') IS NOT NULL ALTER TABLE dbo.Invoices DROP COLUMN RefundStatus;
 IF COL_LENGTH('dbo.Invoices', 'RefundReferenceNumber') IS NOT NULL ALTER TABLE dbo.Invoices DROP COLUMN RefundReferenceNumber;
 IF COL_LENGTH('dbo.Invoices', 'RefundAmount') IS NOT NULL ALTER TABLE dbo.Invoices DROP COLUMN RefundAmount;
