@@ -355,6 +355,11 @@ namespace POS.Infrastructure.Migrations
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            // The procedures Up wrote read the UserName column dropped below, so the earlier ones come back.
+            migrationBuilder.Sql(AddTenantScopeToOwnerSetup.LoginProcedure);
+            migrationBuilder.Sql(FixOwnerSessionTenantRecovery.GetSessionUserProcedure);
+            migrationBuilder.Sql(AddTenantScopeToOwnerSetup.GetStaffUsersProcedure);
+            migrationBuilder.Sql(AddTenantScopeToOwnerSetup.UpsertStaffUserProcedure);
             migrationBuilder.Sql("""
                 IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'UX_StaffUsers_ClientTenantId_UserName' AND object_id = OBJECT_ID(N'dbo.StaffUsers'))
                 BEGIN

@@ -10,17 +10,7 @@ namespace POS.Infrastructure.Migrations;
 [Migration("20260504123500_FixOwnerSessionTenantRecovery")]
 public class FixOwnerSessionTenantRecovery : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
-    {
-        migrationBuilder.Sql("""
-UPDATE au
-SET au.ClientTenantId = ct.Id
-FROM dbo.AuthUsers au
-INNER JOIN dbo.ClientTenants ct ON ct.OwnerAuthUserId = au.Id
-WHERE au.ClientTenantId IS NULL;
-""");
-
-        migrationBuilder.Sql("""
+    internal const string GetSessionUserProcedure = """
 CREATE OR ALTER PROCEDURE dbo.usp_Auth_GetSessionUser
     @SessionTokenHash nvarchar(64)
 AS
@@ -88,7 +78,19 @@ BEGIN
         THROW;
     END CATCH
 END
+""";
+
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.Sql("""
+UPDATE au
+SET au.ClientTenantId = ct.Id
+FROM dbo.AuthUsers au
+INNER JOIN dbo.ClientTenants ct ON ct.OwnerAuthUserId = au.Id
+WHERE au.ClientTenantId IS NULL;
 """);
+
+        migrationBuilder.Sql(GetSessionUserProcedure);
     }
 
     protected override void Down(MigrationBuilder migrationBuilder)
