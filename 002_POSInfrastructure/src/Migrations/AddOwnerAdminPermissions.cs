@@ -11,6 +11,145 @@ namespace POS.Infrastructure.Migrations;
 [Migration("20260430090000_AddOwnerAdminPermissions")]
 public class AddOwnerAdminPermissions : Migration
 {
+    internal const string GetStaffUsersProcedure = """
+            CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetStaffUsers
+            AS
+            BEGIN
+                SET NOCOUNT ON;
+                SET TRANSACTION ISOLATION LEVEL READ COMMITTED;
+
+                BEGIN TRY
+                    SELECT su.Id,
+                           su.FullName,
+                           su.PhoneNumber,
+                           su.Email,
+                           su.RoleId,
+                           r.Name AS RoleName,
+                           su.IsActive,
+                           CAST(CASE WHEN su.PinHash IS NULL THEN 0 ELSE 1 END AS bit) AS HasPin,
+                           ISNULL(STUFF((
+                                SELECT ',' + CONVERT(nvarchar(20), suo.OutletId)
+                                FROM dbo.StaffUserOutlets suo
+                                WHERE suo.StaffUserId = su.Id
+                                ORDER BY suo.OutletId
+                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 1, ''), '') AS OutletIds,
+                           ISNULL(STUFF((
+                                SELECT ', ' + o.Name + ' (' + o.Code + ')'
+                                FROM dbo.StaffUserOutlets suo
+                                INNER JOIN dbo.Outlets o ON o.Id = suo.OutletId
+                                WHERE suo.StaffUserId = su.Id
+                                ORDER BY o.Name
+                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 2, ''), '') AS OutletNames
+                    FROM dbo.StaffUsers su
+                    INNER JOIN dbo.Roles r ON r.Id = su.RoleId
+                    ORDER BY su.IsActive DESC, su.FullName;
+                END TRY
+                BEGIN CATCH
+                    THROW;
+                END CATCH
+            END
+            """;
+
+    internal const string UpsertStaffUserProcedure = """
+            CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_UpsertStaffUser
+                @Id int,
+                @FullName nvarchar(120),
+                @PhoneNumber nvarchar(20),
+                @Email nvarchar(120),
+                @Pin nvarchar(12) = NULL,
+                @RoleId int,
+                @IsActive bit,
+                @OutletIds nvarchar(max)
+            AS
+            BEGIN
+                SET NOCOUNT ON;
+                SET XACT_ABORT ON;
+                SET TRANSACTION ISOLATION LEVEL READ COMMITTED;
+
+                BEGIN TRY
+                    BEGIN TRANSACTION;
+
+                    DECLARE @StaffUserId int = @Id;
+                    DECLARE @Outlets TABLE (OutletId int NOT NULL PRIMARY KEY);
+
+                    INSERT INTO @Outlets (OutletId)
+                    SELECT DISTINCT TRY_CONVERT(int, value)
+                    FROM STRING_SPLIT(ISNULL(@OutletIds, ''), ',')
+                    WHERE TRY_CONVERT(int, value) IS NOT NULL;
+
+                    IF @StaffUserId = 0
+                    BEGIN
+                        INSERT INTO dbo.StaffUsers (FullName, PhoneNumber, Email, PinHash, RoleId, IsActive)
+                        VALUES (LTRIM(RTRIM(@FullName)),
+                                LTRIM(RTRIM(ISNULL(@PhoneNumber, ''))),
+                                LTRIM(RTRIM(ISNULL(@Email, ''))),
+                                CASE WHEN @Pin IS NULL OR LTRIM(RTRIM(@Pin)) = '' THEN NULL ELSE HASHBYTES('SHA2_256', CONVERT(varbinary(max), @Pin)) END,
+                                @RoleId,
+                                @IsActive);
+                        SET @StaffUserId = SCOPE_IDENTITY();
+                    END
+                    ELSE
+                    BEGIN
+                        UPDATE dbo.StaffUsers
+                        SET FullName = LTRIM(RTRIM(@FullName)),
+                            PhoneNumber = LTRIM(RTRIM(ISNULL(@PhoneNumber, ''))),
+                            Email = LTRIM(RTRIM(ISNULL(@Email, ''))),
+                            PinHash = CASE WHEN @Pin IS NULL OR LTRIM(RTRIM(@Pin)) = '' THEN PinHash ELSE HASHBYTES('SHA2_256', CONVERT(varbinary(max), @Pin)) END,
+                            RoleId = @RoleId,
+                            IsActive = @IsActive,
+                            UpdatedAt = SYSUTCDATETIME()
+                        WHERE Id = @StaffUserId;
+                    END
+
+                    DELETE suo
+                    FROM dbo.StaffUserOutlets suo
+                    WHERE suo.StaffUserId = @StaffUserId
+                      AND NOT EXISTS (SELECT 1 FROM @Outlets selected WHERE selected.OutletId = suo.OutletId);
+
+                    INSERT INTO dbo.StaffUserOutlets (StaffUserId, OutletId)
+                    SELECT @StaffUserId, selected.OutletId
+                    FROM @Outlets selected
+                    INNER JOIN dbo.Outlets o ON o.Id = selected.OutletId
+                    WHERE NOT EXISTS (
+                        SELECT 1
+                        FROM dbo.StaffUserOutlets existing
+                        WHERE existing.StaffUserId = @StaffUserId AND existing.OutletId = selected.OutletId
+                    );
+
+                    COMMIT TRANSACTION;
+
+                    SELECT su.Id,
+                           su.FullName,
+                           su.PhoneNumber,
+                           su.Email,
+                           su.RoleId,
+                           r.Name AS RoleName,
+                           su.IsActive,
+                           CAST(CASE WHEN su.PinHash IS NULL THEN 0 ELSE 1 END AS bit) AS HasPin,
+                           ISNULL(STUFF((
+                                SELECT ',' + CONVERT(nvarchar(20), suo.OutletId)
+                                FROM dbo.StaffUserOutlets suo
+                                WHERE suo.StaffUserId = su.Id
+                                ORDER BY suo.OutletId
+                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 1, ''), '') AS OutletIds,
+                           ISNULL(STUFF((
+                                SELECT ', ' + o.Name + ' (' + o.Code + ')'
+                                FROM dbo.StaffUserOutlets suo
+                                INNER JOIN dbo.Outlets o ON o.Id = suo.OutletId
+                                WHERE suo.StaffUserId = su.Id
+                                ORDER BY o.Name
+                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 2, ''), '') AS OutletNames
+                    FROM dbo.StaffUsers su
+                    INNER JOIN dbo.Roles r ON r.Id = su.RoleId
+                    WHERE su.Id = @StaffUserId;
+                END TRY
+                BEGIN CATCH
+                    IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
+                    THROW;
+                END CATCH
+            END
+            """;
+
     protected override void Up(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.Sql("""
@@ -317,144 +456,9 @@ public class AddOwnerAdminPermissions : Migration
             END
             """);
 
-        migrationBuilder.Sql("""
-            CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetStaffUsers
-            AS
-            BEGIN
-                SET NOCOUNT ON;
-                SET TRANSACTION ISOLATION LEVEL READ COMMITTED;
+        migrationBuilder.Sql(GetStaffUsersProcedure);
 
-                BEGIN TRY
-                    SELECT su.Id,
-                           su.FullName,
-                           su.PhoneNumber,
-                           su.Email,
-                           su.RoleId,
-                           r.Name AS RoleName,
-                           su.IsActive,
-                           CAST(CASE WHEN su.PinHash IS NULL THEN 0 ELSE 1 END AS bit) AS HasPin,
-                           ISNULL(STUFF((
-                                SELECT ',' + CONVERT(nvarchar(20), suo.OutletId)
-                                FROM dbo.StaffUserOutlets suo
-                                WHERE suo.StaffUserId = su.Id
-                                ORDER BY suo.OutletId
-                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 1, ''), '') AS OutletIds,
-                           ISNULL(STUFF((
-                                SELECT ', ' + o.Name + ' (' + o.Code + ')'
-                                FROM dbo.StaffUserOutlets suo
-                                INNER JOIN dbo.Outlets o ON o.Id = suo.OutletId
-                                WHERE suo.StaffUserId = su.Id
-                                ORDER BY o.Name
-                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 2, ''), '') AS OutletNames
-                    FROM dbo.StaffUsers su
-                    INNER JOIN dbo.Roles r ON r.Id = su.RoleId
-                    ORDER BY su.IsActive DESC, su.FullName;
-                END TRY
-                BEGIN CATCH
-                    THROW;
-                END CATCH
-            END
-            """);
-
-        migrationBuilder.Sql("""
-            CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_UpsertStaffUser
-                @Id int,
-                @FullName nvarchar(120),
-                @PhoneNumber nvarchar(20),
-                @Email nvarchar(120),
-                @Pin nvarchar(12) = NULL,
-                @RoleId int,
-                @IsActive bit,
-                @OutletIds nvarchar(max)
-            AS
-            BEGIN
-                SET NOCOUNT ON;
-                SET XACT_ABORT ON;
-                SET TRANSACTION ISOLATION LEVEL READ COMMITTED;
-
-                BEGIN TRY
-                    BEGIN TRANSACTION;
-
-                    DECLARE @StaffUserId int = @Id;
-                    DECLARE @Outlets TABLE (OutletId int NOT NULL PRIMARY KEY);
-
-                    INSERT INTO @Outlets (OutletId)
-                    SELECT DISTINCT TRY_CONVERT(int, value)
-                    FROM STRING_SPLIT(ISNULL(@OutletIds, ''), ',')
-                    WHERE TRY_CONVERT(int, value) IS NOT NULL;
-
-                    IF @StaffUserId = 0
-                    BEGIN
-                        INSERT INTO dbo.StaffUsers (FullName, PhoneNumber, Email, PinHash, RoleId, IsActive)
-                        VALUES (LTRIM(RTRIM(@FullName)),
-                                LTRIM(RTRIM(ISNULL(@PhoneNumber, ''))),
-                                LTRIM(RTRIM(ISNULL(@Email, ''))),
-                                CASE WHEN @Pin IS NULL OR LTRIM(RTRIM(@Pin)) = '' THEN NULL ELSE HASHBYTES('SHA2_256', CONVERT(varbinary(max), @Pin)) END,
-                                @RoleId,
-                                @IsActive);
-                        SET @StaffUserId = SCOPE_IDENTITY();
-                    END
-                    ELSE
-                    BEGIN
-                        UPDATE dbo.StaffUsers
-                        SET FullName = LTRIM(RTRIM(@FullName)),
-                            PhoneNumber = LTRIM(RTRIM(ISNULL(@PhoneNumber, ''))),
-                            Email = LTRIM(RTRIM(ISNULL(@Email, ''))),
-                            PinHash = CASE WHEN @Pin IS NULL OR LTRIM(RTRIM(@Pin)) = '' THEN PinHash ELSE HASHBYTES('SHA2_256', CONVERT(varbinary(max), @Pin)) END,
-                            RoleId = @RoleId,
-                            IsActive = @IsActive,
-                            UpdatedAt = SYSUTCDATETIME()
-                        WHERE Id = @StaffUserId;
-                    END
-
-                    DELETE suo
-                    FROM dbo.StaffUserOutlets suo
-                    WHERE suo.StaffUserId = @StaffUserId
-                      AND NOT EXISTS (SELECT 1 FROM @Outlets selected WHERE selected.OutletId = suo.OutletId);
-
-                    INSERT INTO dbo.StaffUserOutlets (StaffUserId, OutletId)
-                    SELECT @StaffUserId, selected.OutletId
-                    FROM @Outlets selected
-                    INNER JOIN dbo.Outlets o ON o.Id = selected.OutletId
-                    WHERE NOT EXISTS (
-                        SELECT 1
-                        FROM dbo.StaffUserOutlets existing
-                        WHERE existing.StaffUserId = @StaffUserId AND existing.OutletId = selected.OutletId
-                    );
-
-                    COMMIT TRANSACTION;
-
-                    SELECT su.Id,
-                           su.FullName,
-                           su.PhoneNumber,
-                           su.Email,
-                           su.RoleId,
-                           r.Name AS RoleName,
-                           su.IsActive,
-                           CAST(CASE WHEN su.PinHash IS NULL THEN 0 ELSE 1 END AS bit) AS HasPin,
-                           ISNULL(STUFF((
-                                SELECT ',' + CONVERT(nvarchar(20), suo.OutletId)
-                                FROM dbo.StaffUserOutlets suo
-                                WHERE suo.StaffUserId = su.Id
-                                ORDER BY suo.OutletId
-                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 1, ''), '') AS OutletIds,
-                           ISNULL(STUFF((
-                                SELECT ', ' + o.Name + ' (' + o.Code + ')'
-                                FROM dbo.StaffUserOutlets suo
-                                INNER JOIN dbo.Outlets o ON o.Id = suo.OutletId
-                                WHERE suo.StaffUserId = su.Id
-                                ORDER BY o.Name
-                                FOR XML PATH(''), TYPE).value('.', 'nvarchar(max)'), 1, 2, ''), '') AS OutletNames
-                    FROM dbo.StaffUsers su
-                    INNER JOIN dbo.Roles r ON r.Id = su.RoleId
-                    WHERE su.Id = @StaffUserId;
-                END TRY
-                BEGIN CATCH
-                    IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
-                    THROW;
-                END CATCH
-            END
-            """);
+        migrationBuilder.Sql(UpsertStaffUserProcedure);
     }
 
     protected override void Down(MigrationBuilder migrationBuilder)

@@ -278,6 +278,10 @@ END");
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            // The procedures Up wrote read the PasswordHash column dropped below, so the earlier ones come back.
+            migrationBuilder.Sql(AddOwnerAdminPermissions.GetStaffUsersProcedure);
+            migrationBuilder.Sql(AddOwnerAdminPermissions.UpsertStaffUserProcedure);
+            migrationBuilder.Sql(AddAuthentication.LoginProcedure);
             migrationBuilder.Sql(
                 @"IF COL_LENGTH('dbo.StaffUsers', 'PasswordHash') IS NOT NULL
 BEGIN
