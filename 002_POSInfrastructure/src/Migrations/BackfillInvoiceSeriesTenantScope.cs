@@ -10,30 +10,7 @@ namespace POS.Infrastructure.Migrations
     [Microsoft.EntityFrameworkCore.Migrations.Migration("20260627140500_BackfillInvoiceSeriesTenantScope")]
     public class BackfillInvoiceSeriesTenantScope : Migration
     {
-        /// <summary>
-        /// Copies the outlet's tenant onto series rows that have none, then redefines the settings
-        /// procedure to filter by the outlet's tenant instead of the row's own.
-        /// </summary>
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            // One-time backfill. Rows stay NULL when their outlet also has no tenant, so those
-            // rows are still only listed when no tenant filter is passed.
-            migrationBuilder.Sql(@"UPDATE s
-SET ClientTenantId = o.ClientTenantId,
-    UpdatedAt = SYSUTCDATETIME()
-FROM dbo.InvoiceSeriesSettings s
-INNER JOIN dbo.Outlets o ON o.Id = s.OutletId
-WHERE s.ClientTenantId IS NULL
-  AND o.ClientTenantId IS NOT NULL;");
-
-            // The procedure repeats the backfill on each call, limited to the requested tenant, so
-            // rows added with a NULL tenant after this migration are fixed before the read. It
-            // then seeds default series (INV padded to 6, KOT padded to 4, starting at 1) for
-            // active outlets that have no row. It filters on o.ClientTenantId so a row whose own
-            // tenant is still NULL still shows up under its outlet's tenant. The preview prints
-            // the number unpadded once its length reaches the padding: 1234567 with padding 6
-            // shows as INV-1234567, not truncated.
-            migrationBuilder.Sql(@"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetInvoiceSeriesSettings
+        internal const string GetInvoiceSeriesSettingsProcedure = @"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetInvoiceSeriesSettings
     @ClientTenantId INT = NULL
 AS
 BEGIN
@@ -92,7 +69,32 @@ BEGIN
         IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
         THROW;
     END CATCH
-END;");
+END;";
+
+        /// <summary>
+        /// Copies the outlet's tenant onto series rows that have none, then redefines the settings
+        /// procedure to filter by the outlet's tenant instead of the row's own.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // One-time backfill. Rows stay NULL when their outlet also has no tenant, so those
+            // rows are still only listed when no tenant filter is passed.
+            migrationBuilder.Sql(@"UPDATE s
+SET ClientTenantId = o.ClientTenantId,
+    UpdatedAt = SYSUTCDATETIME()
+FROM dbo.InvoiceSeriesSettings s
+INNER JOIN dbo.Outlets o ON o.Id = s.OutletId
+WHERE s.ClientTenantId IS NULL
+  AND o.ClientTenantId IS NOT NULL;");
+
+            // The procedure repeats the backfill on each call, limited to the requested tenant, so
+            // rows added with a NULL tenant after this migration are fixed before the read. It
+            // then seeds default series (INV padded to 6, KOT padded to 4, starting at 1) for
+            // active outlets that have no row. It filters on o.ClientTenantId so a row whose own
+            // tenant is still NULL still shows up under its outlet's tenant. The preview prints
+            // the number unpadded once its length reaches the padding: 1234567 with padding 6
+            // shows as INV-1234567, not truncated.
+            migrationBuilder.Sql(GetInvoiceSeriesSettingsProcedure);
         }
 
         /// <inheritdoc />

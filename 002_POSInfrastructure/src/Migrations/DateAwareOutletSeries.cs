@@ -10,53 +10,7 @@ namespace POS.Infrastructure.Migrations;
 [Migration("20260702191500_DateAwareOutletSeries")]
 public class DateAwareOutletSeries : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
-    {
-        // COL_LENGTH guards let the script run again without failing if the columns already exist.
-        // Twelve characters is enough to hold the longest key, an 8-character daily key.
-        migrationBuilder.Sql("""
-IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastInvoiceResetKey') IS NULL
-    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastInvoiceResetKey NVARCHAR(12) NULL;
-
-IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastKotResetKey') IS NULL
-    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastKotResetKey NVARCHAR(12) NULL;
-""", suppressTransaction: false);
-
-        // SQL Server refuses ALTER COLUMN while a default constraint is bound to the column. The
-        // constraint name may be system-generated, so it is looked up in sys.default_constraints
-        // and dropped first. The column is then widened to 24 characters so prefixes can hold date
-        // tokens, and the default is re-added under a fixed name.
-        migrationBuilder.Sql("""
-DECLARE @DefaultConstraintName sysname;
-SELECT @DefaultConstraintName = dc.name
-FROM sys.default_constraints dc
-INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
-WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'InvoicePrefix';
-IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
-ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN InvoicePrefix NVARCHAR(24) NOT NULL;
-ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_InvoicePrefix DEFAULT('INV') FOR InvoicePrefix;
-
-SET @DefaultConstraintName = NULL;
-SELECT @DefaultConstraintName = dc.name
-FROM sys.default_constraints dc
-INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
-WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'KotPrefix';
-IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
-ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN KotPrefix NVARCHAR(24) NOT NULL;
-ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_KotPrefix DEFAULT('KOT') FOR KotPrefix;
-""", suppressTransaction: false);
-
-        // Lists the series settings for one tenant, or for all tenants when @ClientTenantId is
-        // NULL. First it inserts default rows for any outlet that has none: INV with padding 6,
-        // KOT with padding 4, both starting at 1, frequency 'Never'. UPDLOCK and HOLDLOCK on the
-        // NOT EXISTS probe stop two concurrent calls from both inserting a row for the same
-        // outlet. The displayed next numbers and previews do not write anything. They show 1 when
-        // the period key has moved past the stored key, mirroring the restart that the next-number
-        // procedure would make. A NULL stored key is treated as the current period here, so the
-        // preview keeps the stored number. Previews pad to the configured width but show wider
-        // numbers in full rather than truncating them. Period keys use style 112 (yyyymmdd);
-        // cutting it to 6 or 4 characters yields yyyymm or the year.
-        migrationBuilder.Sql("""
+    internal const string GetInvoiceSeriesSettingsProcedure = """
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetInvoiceSeriesSettings
     @ClientTenantId int = NULL
 AS
@@ -140,18 +94,9 @@ BEGIN
         THROW;
     END CATCH
 END
-""", suppressTransaction: false);
+""";
 
-        // Saves the settings for one outlet, with at most one row per outlet. If a row already
-        // exists for the outlet under another Id, @Id is switched to that row, so a stale or zero
-        // Id updates the existing row instead of inserting a second one. Blank prefixes fall back
-        // to 'INV' or 'KOT'. Numbers below 1 become 1. Padding is clamped to 1..18, which stays
-        // under the 20-character digit buffer. Both reset keys are stamped with the current period
-        // on every save. This means numbers just entered are not reset back to 1 by the next issue
-        // in the same period. For 'Never' or an unknown frequency the keys are NULL. A NULL
-        // @ClientTenantId takes the tenant from the outlet. A missing or foreign outlet raises
-        // 51011. The returned preview uses the stored numbers as they are, without reset logic.
-        migrationBuilder.Sql("""
+    internal const string UpsertInvoiceSeriesSettingsProcedure = """
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_UpsertInvoiceSeriesSettings
     @Id int,
     @OutletId int,
@@ -278,9 +223,9 @@ BEGIN
         THROW;
     END CATCH
 END
-""", suppressTransaction: false);
+""";
 
-        migrationBuilder.Sql("""
+    internal const string GetNextSeriesNumberProcedure = """
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetNextSeriesNumber
     @OutletId INT,
     @SeriesType NVARCHAR(20),
@@ -388,15 +333,79 @@ BEGIN
         THROW;
     END CATCH
 END
+""";
+
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        // COL_LENGTH guards let the script run again without failing if the columns already exist.
+        // Twelve characters is enough to hold the longest key, an 8-character daily key.
+        migrationBuilder.Sql("""
+IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastInvoiceResetKey') IS NULL
+    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastInvoiceResetKey NVARCHAR(12) NULL;
+
+IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastKotResetKey') IS NULL
+    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastKotResetKey NVARCHAR(12) NULL;
 """, suppressTransaction: false);
+
+        // SQL Server refuses ALTER COLUMN while a default constraint is bound to the column. The
+        // constraint name may be system-generated, so it is looked up in sys.default_constraints
+        // and dropped first. The column is then widened to 24 characters so prefixes can hold date
+        // tokens, and the default is re-added under a fixed name.
+        migrationBuilder.Sql("""
+DECLARE @DefaultConstraintName sysname;
+SELECT @DefaultConstraintName = dc.name
+FROM sys.default_constraints dc
+INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
+WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'InvoicePrefix';
+IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
+ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN InvoicePrefix NVARCHAR(24) NOT NULL;
+ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_InvoicePrefix DEFAULT('INV') FOR InvoicePrefix;
+
+SET @DefaultConstraintName = NULL;
+SELECT @DefaultConstraintName = dc.name
+FROM sys.default_constraints dc
+INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
+WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'KotPrefix';
+IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
+ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN KotPrefix NVARCHAR(24) NOT NULL;
+ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_KotPrefix DEFAULT('KOT') FOR KotPrefix;
+""", suppressTransaction: false);
+
+        // Lists the series settings for one tenant, or for all tenants when @ClientTenantId is
+        // NULL. First it inserts default rows for any outlet that has none: INV with padding 6,
+        // KOT with padding 4, both starting at 1, frequency 'Never'. UPDLOCK and HOLDLOCK on the
+        // NOT EXISTS probe stop two concurrent calls from both inserting a row for the same
+        // outlet. The displayed next numbers and previews do not write anything. They show 1 when
+        // the period key has moved past the stored key, mirroring the restart that the next-number
+        // procedure would make. A NULL stored key is treated as the current period here, so the
+        // preview keeps the stored number. Previews pad to the configured width but show wider
+        // numbers in full rather than truncating them. Period keys use style 112 (yyyymmdd);
+        // cutting it to 6 or 4 characters yields yyyymm or the year.
+        migrationBuilder.Sql(GetInvoiceSeriesSettingsProcedure, suppressTransaction: false);
+
+        // Saves the settings for one outlet, with at most one row per outlet. If a row already
+        // exists for the outlet under another Id, @Id is switched to that row, so a stale or zero
+        // Id updates the existing row instead of inserting a second one. Blank prefixes fall back
+        // to 'INV' or 'KOT'. Numbers below 1 become 1. Padding is clamped to 1..18, which stays
+        // under the 20-character digit buffer. Both reset keys are stamped with the current period
+        // on every save. This means numbers just entered are not reset back to 1 by the next issue
+        // in the same period. For 'Never' or an unknown frequency the keys are NULL. A NULL
+        // @ClientTenantId takes the tenant from the outlet. A missing or foreign outlet raises
+        // 51011. The returned preview uses the stored numbers as they are, without reset logic.
+        migrationBuilder.Sql(UpsertInvoiceSeriesSettingsProcedure, suppressTransaction: false);
+
+        migrationBuilder.Sql(GetNextSeriesNumberProcedure, suppressTransaction: false);
     }
 
     /// <summary>
-    /// Down removes only the two key columns. The procedures and the 24-character prefix columns
-    /// stay as Up left them.
+    /// Down restores the procedures Up replaced and removes the two key columns. The 24-character
+    /// prefix columns stay as Up left them.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql(BackfillInvoiceSeriesTenantScope.GetInvoiceSeriesSettingsProcedure);
+        migrationBuilder.Sql(HardenInvoiceKotSeriesNumbers.UpsertInvoiceSeriesSettingsProcedure);
+        migrationBuilder.Sql(ValidateSeriesPaddingLimits.GetNextSeriesNumberProcedure);
         migrationBuilder.Sql("""
 IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastInvoiceResetKey') IS NOT NULL
     ALTER TABLE dbo.InvoiceSeriesSettings DROP COLUMN LastInvoiceResetKey;

@@ -16,6 +16,96 @@ namespace POS.Infrastructure.Migrations
     [Migration("20260627121000_HardenInvoiceKotSeriesNumbers")]
     public class HardenInvoiceKotSeriesNumbers : Migration
     {
+        internal const string UpsertInvoiceSeriesSettingsProcedure = @"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_UpsertInvoiceSeriesSettings
+    @Id INT,
+    @OutletId INT,
+    @InvoicePrefix NVARCHAR(12),
+    @NextInvoiceNumber BIGINT,
+    @InvoicePadding INT,
+    @KotPrefix NVARCHAR(12),
+    @NextKotNumber BIGINT,
+    @KotPadding INT,
+    @ResetFrequency NVARCHAR(20),
+    @IsActive BIT,
+    @ClientTenantId INT = NULL
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    SET TRANSACTION ISOLATION LEVEL READ COMMITTED;
+
+    BEGIN TRY
+        BEGIN TRANSACTION;
+
+        IF NOT EXISTS (SELECT 1 FROM dbo.Outlets WHERE Id = @OutletId AND (@ClientTenantId IS NULL OR ClientTenantId = @ClientTenantId))
+            THROW 51000, 'Outlet was not found for this client.', 1;
+
+        SET @NextInvoiceNumber = CASE WHEN @NextInvoiceNumber < 1 THEN 1 ELSE @NextInvoiceNumber END;
+        SET @NextKotNumber = CASE WHEN @NextKotNumber < 1 THEN 1 ELSE @NextKotNumber END;
+        SET @InvoicePadding = CASE WHEN @InvoicePadding < 1 THEN 1 WHEN @InvoicePadding > 18 THEN 18 ELSE @InvoicePadding END;
+        SET @KotPadding = CASE WHEN @KotPadding < 1 THEN 1 WHEN @KotPadding > 18 THEN 18 ELSE @KotPadding END;
+
+        IF EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK, HOLDLOCK) WHERE OutletId = @OutletId AND Id <> ISNULL(NULLIF(@Id, 0), -1))
+            THROW 51001, 'Invoice series already exists for this outlet.', 1;
+
+        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id AND (@ClientTenantId IS NULL OR ClientTenantId = @ClientTenantId))
+        BEGIN
+            UPDATE dbo.InvoiceSeriesSettings
+            SET OutletId = @OutletId,
+                InvoicePrefix = @InvoicePrefix,
+                NextInvoiceNumber = @NextInvoiceNumber,
+                InvoicePadding = @InvoicePadding,
+                KotPrefix = @KotPrefix,
+                NextKotNumber = @NextKotNumber,
+                KotPadding = @KotPadding,
+                ResetFrequency = @ResetFrequency,
+                IsActive = @IsActive,
+                UpdatedAt = SYSUTCDATETIME()
+            WHERE Id = @Id;
+        END
+        ELSE
+        BEGIN
+            INSERT INTO dbo.InvoiceSeriesSettings
+                (ClientTenantId, OutletId, InvoicePrefix, NextInvoiceNumber, InvoicePadding, KotPrefix, NextKotNumber, KotPadding, ResetFrequency, IsActive)
+            VALUES
+                (COALESCE(@ClientTenantId, (SELECT ClientTenantId FROM dbo.Outlets WHERE Id = @OutletId)), @OutletId, @InvoicePrefix, @NextInvoiceNumber, @InvoicePadding, @KotPrefix, @NextKotNumber, @KotPadding, @ResetFrequency, @IsActive);
+
+            SET @Id = CONVERT(INT, SCOPE_IDENTITY());
+        END
+
+        SELECT
+            s.Id,
+            s.OutletId,
+            o.Name AS OutletName,
+            o.Code AS OutletCode,
+            s.InvoicePrefix,
+            s.NextInvoiceNumber,
+            s.InvoicePadding,
+            s.KotPrefix,
+            s.NextKotNumber,
+            s.KotPadding,
+            s.ResetFrequency,
+            s.IsActive,
+            CONCAT(s.InvoicePrefix, '-', CASE
+                WHEN LEN(CONVERT(NVARCHAR(20), s.NextInvoiceNumber)) >= s.InvoicePadding THEN CONVERT(NVARCHAR(20), s.NextInvoiceNumber)
+                ELSE RIGHT(REPLICATE('0', s.InvoicePadding) + CONVERT(NVARCHAR(20), s.NextInvoiceNumber), s.InvoicePadding)
+            END) AS InvoicePreview,
+            CONCAT(s.KotPrefix, '-', CASE
+                WHEN LEN(CONVERT(NVARCHAR(20), s.NextKotNumber)) >= s.KotPadding THEN CONVERT(NVARCHAR(20), s.NextKotNumber)
+                ELSE RIGHT(REPLICATE('0', s.KotPadding) + CONVERT(NVARCHAR(20), s.NextKotNumber), s.KotPadding)
+            END) AS KotPreview
+        FROM dbo.InvoiceSeriesSettings s
+        INNER JOIN dbo.Outlets o ON o.Id = s.OutletId
+        WHERE s.Id = @Id;
+
+        COMMIT TRANSACTION;
+    END TRY
+    BEGIN CATCH
+        IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
+        THROW;
+    END CATCH
+END;";
+
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             // Any default constraint on a counter column must be dropped before ALTER COLUMN can
@@ -174,95 +264,7 @@ END;");
             // failing. On insert, ClientTenantId falls back to the outlet's tenant when the
             // parameter is NULL. Errors 51000 and 51001 reach the caller through THROW after
             // rollback.
-            migrationBuilder.Sql(@"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_UpsertInvoiceSeriesSettings
-    @Id INT,
-    @OutletId INT,
-    @InvoicePrefix NVARCHAR(12),
-    @NextInvoiceNumber BIGINT,
-    @InvoicePadding INT,
-    @KotPrefix NVARCHAR(12),
-    @NextKotNumber BIGINT,
-    @KotPadding INT,
-    @ResetFrequency NVARCHAR(20),
-    @IsActive BIT,
-    @ClientTenantId INT = NULL
-AS
-BEGIN
-    SET NOCOUNT ON;
-    SET XACT_ABORT ON;
-    SET TRANSACTION ISOLATION LEVEL READ COMMITTED;
-
-    BEGIN TRY
-        BEGIN TRANSACTION;
-
-        IF NOT EXISTS (SELECT 1 FROM dbo.Outlets WHERE Id = @OutletId AND (@ClientTenantId IS NULL OR ClientTenantId = @ClientTenantId))
-            THROW 51000, 'Outlet was not found for this client.', 1;
-
-        SET @NextInvoiceNumber = CASE WHEN @NextInvoiceNumber < 1 THEN 1 ELSE @NextInvoiceNumber END;
-        SET @NextKotNumber = CASE WHEN @NextKotNumber < 1 THEN 1 ELSE @NextKotNumber END;
-        SET @InvoicePadding = CASE WHEN @InvoicePadding < 1 THEN 1 WHEN @InvoicePadding > 18 THEN 18 ELSE @InvoicePadding END;
-        SET @KotPadding = CASE WHEN @KotPadding < 1 THEN 1 WHEN @KotPadding > 18 THEN 18 ELSE @KotPadding END;
-
-        IF EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK, HOLDLOCK) WHERE OutletId = @OutletId AND Id <> ISNULL(NULLIF(@Id, 0), -1))
-            THROW 51001, 'Invoice series already exists for this outlet.', 1;
-
-        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id AND (@ClientTenantId IS NULL OR ClientTenantId = @ClientTenantId))
-        BEGIN
-            UPDATE dbo.InvoiceSeriesSettings
-            SET OutletId = @OutletId,
-                InvoicePrefix = @InvoicePrefix,
-                NextInvoiceNumber = @NextInvoiceNumber,
-                InvoicePadding = @InvoicePadding,
-                KotPrefix = @KotPrefix,
-                NextKotNumber = @NextKotNumber,
-                KotPadding = @KotPadding,
-                ResetFrequency = @ResetFrequency,
-                IsActive = @IsActive,
-                UpdatedAt = SYSUTCDATETIME()
-            WHERE Id = @Id;
-        END
-        ELSE
-        BEGIN
-            INSERT INTO dbo.InvoiceSeriesSettings
-                (ClientTenantId, OutletId, InvoicePrefix, NextInvoiceNumber, InvoicePadding, KotPrefix, NextKotNumber, KotPadding, ResetFrequency, IsActive)
-            VALUES
-                (COALESCE(@ClientTenantId, (SELECT ClientTenantId FROM dbo.Outlets WHERE Id = @OutletId)), @OutletId, @InvoicePrefix, @NextInvoiceNumber, @InvoicePadding, @KotPrefix, @NextKotNumber, @KotPadding, @ResetFrequency, @IsActive);
-
-            SET @Id = CONVERT(INT, SCOPE_IDENTITY());
-        END
-
-        SELECT
-            s.Id,
-            s.OutletId,
-            o.Name AS OutletName,
-            o.Code AS OutletCode,
-            s.InvoicePrefix,
-            s.NextInvoiceNumber,
-            s.InvoicePadding,
-            s.KotPrefix,
-            s.NextKotNumber,
-            s.KotPadding,
-            s.ResetFrequency,
-            s.IsActive,
-            CONCAT(s.InvoicePrefix, '-', CASE
-                WHEN LEN(CONVERT(NVARCHAR(20), s.NextInvoiceNumber)) >= s.InvoicePadding THEN CONVERT(NVARCHAR(20), s.NextInvoiceNumber)
-                ELSE RIGHT(REPLICATE('0', s.InvoicePadding) + CONVERT(NVARCHAR(20), s.NextInvoiceNumber), s.InvoicePadding)
-            END) AS InvoicePreview,
-            CONCAT(s.KotPrefix, '-', CASE
-                WHEN LEN(CONVERT(NVARCHAR(20), s.NextKotNumber)) >= s.KotPadding THEN CONVERT(NVARCHAR(20), s.NextKotNumber)
-                ELSE RIGHT(REPLICATE('0', s.KotPadding) + CONVERT(NVARCHAR(20), s.NextKotNumber), s.KotPadding)
-            END) AS KotPreview
-        FROM dbo.InvoiceSeriesSettings s
-        INNER JOIN dbo.Outlets o ON o.Id = s.OutletId
-        WHERE s.Id = @Id;
-
-        COMMIT TRANSACTION;
-    END TRY
-    BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
-        THROW;
-    END CATCH
-END;");
+            migrationBuilder.Sql(UpsertInvoiceSeriesSettingsProcedure);
 
             // Issues the next number and advances the counter in one transaction. The ROWLOCK,
             // UPDLOCK and HOLDLOCK read keeps concurrent callers from receiving the same value.

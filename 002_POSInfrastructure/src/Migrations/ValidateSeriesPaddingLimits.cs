@@ -10,22 +10,7 @@ namespace POS.Infrastructure.Migrations
     [Microsoft.EntityFrameworkCore.Migrations.Migration("20260627143000_ValidateSeriesPaddingLimits")]
     public class ValidateSeriesPaddingLimits : Migration
     {
-        /// <summary>
-        /// Makes number generation fail with 51007 when the next number has more digits than its
-        /// padding allows, instead of printing it wider.
-        /// </summary>
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            // The outlet check enforces tenant ownership only when @ClientTenantId is given; NULL
-            // skips that check. The settings row is taken with UPDLOCK/HOLDLOCK before it is read,
-            // so concurrent callers queue on the row and cannot both receive the same number. The
-            // width check comes before the UPDATE, so a rejected call never uses up a number. The
-            // rollback in CATCH also undoes the increment on any later error. Because the width
-            // check has already passed, RIGHT(...) only ever adds leading zeros and never cuts
-            // digits: next KOT 42 with padding 4 gives KOT-0042, and 10000 with padding 4 throws.
-            // @SeriesType is compared case-insensitively through UPPER. Both series types share
-            // error number 51007, so a caller can tell them apart only by the message.
-            migrationBuilder.Sql(@"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetNextSeriesNumber
+        internal const string GetNextSeriesNumberProcedure = @"CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetNextSeriesNumber
     @OutletId INT,
     @SeriesType NVARCHAR(20),
     @ClientTenantId INT = NULL
@@ -105,7 +90,24 @@ BEGIN
         IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
         THROW;
     END CATCH
-END;");
+END;";
+
+        /// <summary>
+        /// Makes number generation fail with 51007 when the next number has more digits than its
+        /// padding allows, instead of printing it wider.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The outlet check enforces tenant ownership only when @ClientTenantId is given; NULL
+            // skips that check. The settings row is taken with UPDLOCK/HOLDLOCK before it is read,
+            // so concurrent callers queue on the row and cannot both receive the same number. The
+            // width check comes before the UPDATE, so a rejected call never uses up a number. The
+            // rollback in CATCH also undoes the increment on any later error. Because the width
+            // check has already passed, RIGHT(...) only ever adds leading zeros and never cuts
+            // digits: next KOT 42 with padding 4 gives KOT-0042, and 10000 with padding 4 throws.
+            // @SeriesType is compared case-insensitively through UPPER. Both series types share
+            // error number 51007, so a caller can tell them apart only by the message.
+            migrationBuilder.Sql(GetNextSeriesNumberProcedure);
         }
 
         /// <inheritdoc />
