@@ -387,10 +387,14 @@ END
     }
 
     /// <summary>
-    /// Removes only the two token columns. The procedures keep the definitions set in Up.
+    /// Restores the procedures DateAwareOutletSeries set, then removes the two token columns.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql(DateAwareOutletSeries.GetInvoiceSeriesSettingsProcedure);
+        migrationBuilder.Sql(DateAwareOutletSeries.UpsertInvoiceSeriesSettingsProcedure);
+        migrationBuilder.Sql(DateAwareOutletSeries.GetNextSeriesNumberProcedure);
+
         // A column with a default cannot be dropped while the constraint exists, so the constraint
         // is looked up by column and dropped first. The lookup is by column rather than by name
         // because the default may not carry the name given in Up. Dropping the columns discards
