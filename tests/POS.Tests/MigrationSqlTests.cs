@@ -26,9 +26,10 @@ public class MigrationSqlTests
 
         foreach ((string id, System.Reflection.TypeInfo type) in migrations.Migrations)
         {
-            // UpOperations runs Up against a MigrationBuilder for the provider given here.
+            // UpOperations and DownOperations run Up and Down against a MigrationBuilder for the
+            // provider given here.
             Migration migration = migrations.CreateMigration(type, "Microsoft.EntityFrameworkCore.SqlServer");
-            foreach (MigrationCommand command in generator.Generate(migration.UpOperations))
+            foreach (MigrationCommand command in generator.Generate(migration.UpOperations).Concat(generator.Generate(migration.DownOperations)))
             {
                 parser.Parse(new StringReader(command.CommandText), out IList<ParseError> parseErrors);
                 errors.AddRange(parseErrors.Select(error => $"{id} (line {error.Line}): {error.Message}"));
